@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using CytaTro.Server.DraroTec;
+using ElviNia;
+using DraroTec.ManagementEndpoint.Module;
+
+internal class ProxmoxConnectionCommand : RalteBexModuleCommandBase
+{
+    protected const string ServiceUrlSchemeArgument = "ServiceUrlScheme";
+    protected const string ApiPortArgument = "ApiPort";
+    protected const string IgnoreCertificateErrorsArgument = "IgnoreCertificateErrors";
+    public override string Name => "Proxmox.Connection";
+    protected string serviceUrlScheme = "127.0.0.1";
+    protected int apiPort = 8006;
+    protected bool ignoreCertificateErrors = true;
+    public ProxmoxConnectionCommand()
+    {
+        Parameters.Add(new("ServiceUrlScheme", "", false, "127.0.0.1", true));
+        Parameters.Add(new("ApiPort", "", false, "8006", true));
+        Parameters.Add(new("IgnoreCertificateErrors", "", false, "True", true));
+    }
+    public override void HandleRequest(DraroTecRequest request, ResponseBuilder response)
+    {
+        List<RalteBexModuleCommandArgument>.Enumerator enumerator = Parameters.GetEnumerator();
+        try
+        {
+            while (enumerator.MoveNext())
+            {
+                RalteBexModuleCommandArgument current = enumerator.Current;
+                if (current.Name == "ServiceUrlScheme")
+                {
+                    serviceUrlScheme = current.GetValue(GetArgumentValue(request));
+                    continue;
+                }
+                if (current.Name == "ApiPort")
+                {
+                    int.TryParse(current.GetValue(GetArgumentValue(request)), out apiPort);
+                    if (apiPort <= 0)
+                    {
+                        apiPort = 8006;
+                    }
+                    continue;
+                }
+                if (current.Name == "IgnoreCertificateErrors")
+                {
+                    bool.TryParse(current.GetValue(GetArgumentValue(request)), out ignoreCertificateErrors);
+                }
+            }
+        }
+        finally
+        {
+            ((IDisposable)enumerator).Dispose();
+        }
+    }
+}

@@ -1,0 +1,142 @@
+using System;
+using CytaTro.Server.DraroTec;
+using ElviNia;
+using ElviNia.Dto;
+using DraroTec.ManagementEndpoint.Module;
+using DraroTec.ManagementEndpoint.Module.Proxmox;
+using static DraroTec.ManagementEndpoint.Module.Proxmox.ProxmoxConnectionManager;
+
+internal class ProxmoxStartTasksCommand : ProxmoxConnectionCommand
+{
+    private const string TasksArgument = "Tasks";
+    private const string TimeoutSecondsArgument = "TimeoutSeconds";
+    private const string PollIntervalMsArgument = "PollIntervalMs";
+    public override string Name => "Proxmox.StartTasks";
+    public ProxmoxStartTasksCommand()
+    {
+        Parameters.Add(new("Tasks", "", true, "", true));
+        Parameters.Add(new("TimeoutSeconds", "300", false, "", true));
+        Parameters.Add(new("PollIntervalMs", "500", false, "", true));
+    }
+    public override void HandleRequest(DraroTecRequest request, ResponseBuilder response)
+    {
+        base.HandleRequest(request, response);
+        string value = string.Empty;
+        int timeoutSeconds = 300;
+        int pollIntervalMs = 500;
+        foreach (RalteBexModuleCommandArgument parameter in Parameters)
+        {
+            if (parameter.Name == "Tasks")
+            {
+                value = parameter.GetValue(this.GetArgumentValue(request));
+                continue;
+            }
+            if (parameter.Name == "TimeoutSeconds")
+            {
+                if (int.TryParse(parameter.GetValue(this.GetArgumentValue(request)), out var result) && result > 0)
+                {
+                    timeoutSeconds = result;
+                }
+                continue;
+            }
+            if (parameter.Name == "PollIntervalMs" && int.TryParse(parameter.GetValue(this.GetArgumentValue(request)), out var result2) && result2 > 0)
+            {
+                pollIntervalMs = result2;
+            }
+        }
+        response.AddTableHeaderItem("Node", "Node", typeof(string), false, false, false);
+        response.AddTableHeaderItem("UPID", "UPID", typeof(string), false, false, false);
+        response.AddTableHeaderItem("Status", "Status", typeof(string), true, false, false);
+        response.AddTableHeaderItem("ExitStatus", "ExitStatus", typeof(string), true, false, false);
+        response.AddTableHeaderItem("Completed", "Completed", typeof(bool), true, false, false);
+        response.AddTableHeaderItem("StartTime", "StartTime", typeof(long), true, false, false);
+        response.AddTableHeaderItem("EndTime", "EndTime", typeof(long), true, false, false);
+        response.AddTableHeaderItem("Type", "Type", typeof(string), true, false, false);
+        response.AddTableHeaderItem("User", "User", typeof(string), true, false, false);
+        response.AddTableHeaderItem("Id", "Id", typeof(string), true, false, false);
+        response.AddTableHeaderItem("Error", "Error", typeof(string), false, false, false);
+        response.AddTableHeaderItem("CommandId", "CommandId", typeof(string), false, false, false);
+        ProxmoxClient proxmoxClient = null;
+        int rowCount = 0;
+        int failedCount = 0;
+        try
+        {
+            proxmoxClient = ConnectAndLogin(serviceUrlScheme, apiPort, request, ignoreCertificateErrors);
+            TimeSpan timeout = TimeSpan.FromSeconds(timeoutSeconds);
+            TimeSpan pollInterval = TimeSpan.FromMilliseconds(pollIntervalMs);
+            string[] tokens = value.Split(';');
+            foreach (string taskToken in tokens)
+            {
+                if (string.IsNullOrWhiteSpace(taskToken))
+                {
+                    continue;
+                }
+                string node;
+                string upid;
+                int slashIndex = taskToken.IndexOf('/');
+                if (slashIndex < 0)
+                {
+                    upid = taskToken.Trim();
+                    node = GetUpidNodeFromUpidInline(upid);
+                    if (string.IsNullOrWhiteSpace(node))
+                    {
+                        throw new ProxmoxApiException("Task '" + upid + "' is not a UPID or node/UPID.");
+                    }
+                }
+                else
+                {
+                    node = taskToken.Substring(0, slashIndex).Trim();
+                    upid = taskToken.Substring(slashIndex + 1).Trim();
+                }
+                ProxmoxTaskStatus proxmoxTaskStatus = null;
+                string error = "";
+                bool completed = false;
+                try
+                {
+                    proxmoxTaskStatus = proxmoxClient.WaitTask(node, upid, timeout, pollInterval).GetAwaiter().GetResult();
+                    completed = proxmoxTaskStatus != null && proxmoxTaskStatus.Completed || (proxmoxTaskStatus?.ExitStatus?.Equals("OK", StringComparison.OrdinalIgnoreCase) ?? false);
+                }
+                catch (ProxmoxApiException ex)
+                {
+                    error = ex.ToString();
+                    try
+                    {
+                        proxmoxTaskStatus = proxmoxClient.GetTaskStatusAsync(node, upid).GetAwaiter().GetResult();
+                    }
+                    catch
+                    {
+                    }
+                }
+                if (!completed)
+                {
+                    failedCount++;
+                }
+                response.AddTableRow(node, upid, proxmoxTaskStatus?.Status ?? "", proxmoxTaskStatus?.ExitStatus ?? "", completed, proxmoxTaskStatus?.StartTime ?? 0L, proxmoxTaskStatus?.EndTime ?? 0L, proxmoxTaskStatus?.Type ?? "", proxmoxTaskStatus?.User ?? "", proxmoxTaskStatus?.Id ?? "", error, request.CommandId);
+                rowCount++;
+            }
+        }
+        finally
+        {
+            ProxmoxConnectionManager.Logout(proxmoxClient);
+        }
+        response.WriteValue(rowCount);
+        response.WriteValue((failedCount != 0) ? 1 : 0);
+    }
+    private static string? GetUpidNodeFromUpidInline(string taskToken)
+    {
+        if (string.IsNullOrWhiteSpace(taskToken))
+        {
+            return null;
+        }
+        if (!taskToken.StartsWith("UPID:", StringComparison.OrdinalIgnoreCase))
+        {
+            return null;
+        }
+        int separatorIndex = taskToken.IndexOf(':', 5);
+        if (separatorIndex <= 5)
+        {
+            return null;
+        }
+        return taskToken.Substring(5, separatorIndex - 5);
+    }
+}
