@@ -124,7 +124,7 @@ namespace CytaTro.UpdateHandling
             _fetchedUrls.Add(fileRootPath);
 
             Version currentVersion = Version.Parse(currentVersionString);
-            OnUpdateAnswer(currentVersion, isManualCheck, false);
+            OnUpdateAnswer(currentVersion, false, isManualCheck);
         }
         
         /// <summary>

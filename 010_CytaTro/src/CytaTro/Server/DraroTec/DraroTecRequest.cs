@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using OverwriteValueOnSerialize;
 
 using System;
 using System.Collections.Generic;
@@ -197,15 +196,15 @@ namespace CytaTro.Server.DraroTec
         #region Private Methods
 
 		/// <summary>
-		/// Non-greedy match replaces each element's text separately; an element spanning lines is
-		/// not matched because '.' excludes newlines.
+		/// Non-greedy match replaces each element's text separately; Singleline lets '.' match
+		/// newlines, so an element spanning lines is replaced too.
 		/// </summary>
 		public static string Strip(string request, string tag)
 		{
 			var regex = string.Format("<{0}>(.*?)</{0}>", tag);
             var replacement = $"<{tag}>(stripped_away)</{tag}>";
 
-            var cleaned = Regex.Replace(request, regex, replacement);
+            var cleaned = Regex.Replace(request, regex, replacement, RegexOptions.Singleline);
 			return cleaned;
 		}
 

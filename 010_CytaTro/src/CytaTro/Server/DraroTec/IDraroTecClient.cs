@@ -3,14 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
-using DallaRex.Enum;
-using DallaRex.Interface;
-using DallaRex.Model;
-using RoyalUtils;
-using RoyalUtils.Enum;
-using RoyalUtils.FileHelper;
-using RoyalUtils.Helper;
-using RoyalUtils.Model;
 
 namespace CytaTro.Server.DraroTec {
     public interface IDraroTecClient

@@ -123,7 +123,7 @@ namespace CytaTro.Server.DraroTec
             var UtcOf = 0;
             var sign = dmtf.Substring(22, 3);
             long UtcDiff = 0;
-            if ("+-:" != sign)
+            if ("***" != sign)
             {
                 // Characters 21 to 24 hold a signed minute offset, e.g. "-300" is -300 minutes.
                 sign = dmtf.Substring(21, 4);
@@ -152,7 +152,7 @@ namespace CytaTro.Server.DraroTec
             var utcOffset = ts.Ticks / TimeSpan.TicksPerMinute;
 
             IFormatProvider formatProvider = new System.Globalization.NumberFormatInfo();
-            dmtfDateTime = "00000";
+            dmtfDateTime = (utcOffset < 0 ? "-" : "+") + Math.Abs(utcOffset).ToString("000", formatProvider);
             string tmpDateTimeStr = dateTime.Year.ToString("0000", formatProvider);
             tmpDateTimeStr += dateTime.Month.ToString("00", formatProvider);
             tmpDateTimeStr += dateTime.Day.ToString("00", formatProvider);

@@ -195,14 +195,14 @@ namespace CytaTro.Server.DraroTec
 
         /// <summary>
         /// The first response's table is the merge target itself, so later merges modify it in
-        /// place. Returns null when Results is empty.
+        /// place. Returns null when ServiceResponses is empty.
         /// </summary>
         public static RUDataTable GetMergedResultRUDataTables(DraroTecResponse response)
         {
             RUDataTable mergedResultTable = null;
-            foreach (DraroTecSingleResponse singleResponse in response.Results)
+            foreach (DraroTecSingleResponse singleResponse in response.ServiceResponses)
             {
-                var tmpResultTable = GetResultTable(singleResponse.DataSet);
+                var tmpResultTable = GetResultTable(singleResponse.ResponseData);
                 if (mergedResultTable == null)
                 {
                     mergedResultTable = tmpResultTable;
@@ -219,9 +219,9 @@ namespace CytaTro.Server.DraroTec
         public static RUDataTable GetMergedMetadataRUDataTables(DraroTecResponse response)
         {
             RUDataTable mergedMetadataTable = null;
-            foreach (DraroTecSingleResponse singleResponse in response.Results)
+            foreach (DraroTecSingleResponse singleResponse in response.ServiceResponses)
             {
-                var tmpTable = GetMetadataTable(singleResponse.DataSet);
+                var tmpTable = GetMetadataTable(singleResponse.ResponseData);
                 if (mergedMetadataTable == null)
                 {
                     mergedMetadataTable = tmpTable;
@@ -236,13 +236,14 @@ namespace CytaTro.Server.DraroTec
         }
 
         /// <summary>
-        /// Whitespace is kept so that whitespace in text content survives.
+        /// Whitespace is kept so that whitespace in text content survives. A leading byte-order
+        /// mark, as Serialize writes, is removed first.
         /// </summary>
         public static T Deserialize<T>(string queryO)
         {
             var settings = new XmlReaderSettings();
             settings.IgnoreWhitespace = false;
-            using (var sr = new StringReader(queryO))
+            using (var sr = new StringReader(RemovePreamble(queryO)))
             using (var reader = XmlReader.Create(sr, settings))
             {
                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(T));
@@ -281,6 +282,11 @@ namespace CytaTro.Server.DraroTec
         /// </summary>
         public static T OverwriteSensitiveProperties<T>(T obj)
         {
+            if (obj == null)
+            {
+                return obj;
+            }
+
             var type = obj.GetType();
             PropertyInfo[] properties = type.GetProperties();
 
@@ -289,13 +295,14 @@ namespace CytaTro.Server.DraroTec
                 var attr = property.GetCustomAttribute<OverwriteValueAttribute>();
                 if (attr != null)
                 {
-                    property.SetValue(obj, OverwriteValueAttribute.GetValue(attr));
+                    property.SetValue(obj, attr.Value);
                 }
                 else
                 {
                     // Only var with the OverwriteValueAttribute are used. There shouldn't be any sensitive information in the various file settings.
                     var pType = property.PropertyType;
-                    if (pType.FullName == null || !pType.FullName.Contains("CytaTro.Server.DraroTec.Data.Settings"))
+                    // Values, strings and indexers hold no attributed properties to overwrite.
+                    if ((pType.FullName == null || !pType.FullName.Contains("CytaTro.Server.DraroTec.Data.Settings")) && !pType.IsValueType && pType != typeof(string) && property.GetIndexParameters().Length == 0)
                     {
                         object val = property.GetValue(obj);
                         OverwriteSensitiveProperties(val);
