@@ -27,7 +27,7 @@ namespace DraroTec.ManagementEndpoint.Server
             Array.Empty<IRoyalManagementEndpointModule>();
 
         /// <summary>
-        /// Modules added by AddModule; kept so that a later InitModulesNew can include them.
+        /// Modules added by AddModule; kept so that a later initialisation can include them.
         /// </summary>
         private readonly List<IRoyalManagementEndpointModule> _additionalModules = new();
 
@@ -49,7 +49,11 @@ namespace DraroTec.ManagementEndpoint.Server
 
         public string ModulePath { get; set; }
 
-        public ILogger Logger { get; set; }
+        /// <summary>
+        /// NullLogger until Create sets the given one, so the register calls can log before
+        /// initialisation.
+        /// </summary>
+        public ILogger Logger { get; set; } = NullLogger.Instance;
 
         /// <summary>
         /// Create and configure custom module manager
@@ -119,7 +123,7 @@ namespace DraroTec.ManagementEndpoint.Server
 
                 if (!Directory.Exists(ModulePath))
                 {
-                    throw new Exception($"Module path not found");
+                    throw new Exception($"Module path not found: {ModulePath}");
                 }
 
                 var directoryInfo = new DirectoryInfo(ModulePath);
@@ -153,8 +157,15 @@ namespace DraroTec.ManagementEndpoint.Server
             foreach (var type in modules)
             {
                 var instance = ReflectionHelper.InstantiateType<IRoyalManagementEndpointModule>(type);
-                // InstantiateType can return null, so the published array may contain null
-                // entries.
+                // InstantiateType returns null for a module that cannot be created; it is left
+                // out, as InstantiateAllClassesThatImplement leaves it out for the legacy loader.
+                if (instance == null)
+                {
+                    Logger.LogWarning("Module {Type} could not be created", type.FullName);
+                    continue;
+                }
+
+                instance.Logger = Logger;
                 finalModules.Add(instance);
             }
 
@@ -185,6 +196,9 @@ namespace DraroTec.ManagementEndpoint.Server
                 }
             }
 
+            // Modules added before initialisation join the loaded ones, as in InitModulesNew.
+            modules.AddRange(_additionalModules);
+
             // ModuleInfo receives the loaded list before it is added itself, so it is not in its
             // own list.
             modules.Add(new ModuleInfo(modules));
@@ -205,11 +219,12 @@ namespace DraroTec.ManagementEndpoint.Server
                 }
 
                 // Replaces the published set, so modules registered before this call remain only
-                // inside ModuleInfo, and _additionalModules are not included.
+                // inside ModuleInfo; modules added by AddModule are published beside it.
                 var modules = new List<IRoyalManagementEndpointModule>
                 {
                     new ModuleInfo(_registeredModules)
                 };
+                modules.AddRange(_additionalModules);
 
                 //adds the endpoint modules.
                 PublishRegisteredModules(modules);
@@ -232,8 +247,6 @@ namespace DraroTec.ManagementEndpoint.Server
         {
             try
             {
-                // Logger is null until initialisation, so this throws beforehand and the catch
-                // block fails again.
                 Logger.LogDebug("Trying to register module {ModuleID}", module.ModuleID);
                 lock (ObjectLock)
                 {
@@ -285,9 +298,16 @@ namespace DraroTec.ManagementEndpoint.Server
                 {
                     lock (ObjectLock)
                     {
-                        // Unlike the path overload, these modules never get their Logger set.
-                        AddRegisteredModules(ReflectionHelper
-                            .InstantiateAllClassesThatImplement<IRoyalManagementEndpointModule>(ass));
+                        // These modules get the manager's logger, as the path overload's get the
+                        // one passed.
+                        var modules = ReflectionHelper
+                            .InstantiateAllClassesThatImplement<IRoyalManagementEndpointModule>(ass);
+                        foreach (var module in modules)
+                        {
+                            module.Logger = Logger;
+                        }
+
+                        AddRegisteredModules(modules);
                     }
                 }
             }

@@ -1,0 +1,62 @@
+using DraroTec.ManagementEndpoint.Module.ModuleInfo;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace Endpoint.Tests
+{
+	public class ModuleManagerTests
+	{
+		[Fact]
+		public void E3_RegisterModulesAtRunTime_ByInstancePathAssemblyAndAddModule()
+		{
+			var folder = TestModules.FlatFolder();
+			var manager = TestModules.NewManager();
+
+			// Before Create: registering must not fail on the logger, and added modules wait for
+			// the load (here the legacy loader, an empty folder).
+			manager.RegisterModule(new HeldModule("Held.BeforeInit"));
+			Assert.True(manager.IsModuleRegistered("Held.BeforeInit"));
+			manager.AddModule(new HeldModule("Added.BeforeInit"));
+			var emptyFolder = TestModules.NewFolder();
+			manager.Create(emptyFolder, null);
+			Assert.True(manager.IsModuleRegistered("Added.BeforeInit"));
+
+			var logger = NullLogger.Instance;
+			manager.RegisterModule(Path.Combine(folder, "Endpoint.TestModule.dll"), logger);
+			Assert.Same(logger, manager.Resolve(TestModules.ModuleId).Logger);
+
+			manager.RegisterModule(typeof(AssemblyModule).Assembly);
+			Assert.NotNull(manager.Resolve("Endpoint.Tests.AssemblyModule").Logger);
+
+			manager.AddModule(new HeldModule("Added.AfterInit"));
+			Assert.True(manager.IsModuleRegistered("Added.AfterInit"));
+
+			Directory.Delete(folder, true);
+			Directory.Delete(emptyFolder, true);
+		}
+
+		[Fact]
+		public void E4_LegacyLoaderAddsModuleInfo_HoldingTheLoadedModules()
+		{
+			var manager = TestModules.NewManager();
+			var folder = TestModules.FlatFolder();
+			manager.Create(folder, null);
+
+			var info = Assert.IsType<ModuleInfo>(manager.Resolve(TestModules.ModuleInfoId));
+			var module = Assert.Single(info.Modules);
+			Assert.Equal(TestModules.ModuleId, module.ModuleID);
+			Assert.Same(module, manager.Resolve(TestModules.ModuleId));
+			Directory.Delete(folder, true);
+		}
+
+		[Fact]
+		public void E1_MissingModuleFolder_NamesThePath()
+		{
+			var folder = TestModules.NewFolder();
+			var missing = Path.Combine(folder, "absent");
+
+			var error = Assert.Throws<Exception>(() => TestModules.NewManager().Create(missing, null));
+			Assert.Contains(missing, error.Message);
+			Directory.Delete(folder);
+		}
+	}
+}
