@@ -31,7 +31,7 @@ public sealed partial class FRDPSession : IDisposable
 
         // The native allocator pointer is the key under which static callbacks find the managed
         // allocator.
-        _pixelDataAllocator = frdp_pixel_data_allocator_create(_AllocatePixelData, _DestroyPixelData);
+        _pixelDataAllocator = frdp_pixel_data_allocator_create(_AllocatePixelDataHandler, _DestroyPixelDataHandler);
         // The entry is added before the session is created, in case the session allocates pixel
         // buffers while it is being created.
         bool added = PixelDataAllocators.TryAdd((nuint)_pixelDataAllocator, pixelDataAllocator);
@@ -343,23 +343,21 @@ public sealed partial class FRDPSession : IDisposable
 
         _isDisposed = true;
 
+        if (Instance != null)
+        {
+            frdp_session_destroy(Instance);
+            Instance = null;
+        }
+
         if (_pixelDataAllocator != null)
         {
-            // The allocator is unregistered before its native object is destroyed, and before the
-            // session itself is destroyed.
+            // The allocator is unregistered and destroyed only after the session that uses it, so
+            // the pixel data the session frees while it is destroyed reaches the managed allocator.
             bool removed = PixelDataAllocators.TryRemove((nuint)_pixelDataAllocator, out _);
 
             frdp_pixel_data_allocator_destroy(_pixelDataAllocator);
             _pixelDataAllocator = null;
         }
-
-        if (Instance == null)
-        {
-            return;
-        }
-
-        frdp_session_destroy(Instance);
-        Instance = null;
     }
 
     /// <summary>
