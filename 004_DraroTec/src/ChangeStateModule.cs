@@ -2,12 +2,13 @@ using System;
 using System.Collections.Generic;
 using CytaTro.Server.DraroTec;
 using DraroTec.ManagementEndpoint.Module;
+using DraroTec.ManagementEndpoint.Module.Proxmox;
 
 /// <summary>
 /// Applies one power-state change to every listed instance, and can wait for each resulting task
 /// before moving on to the next.
 /// </summary>
-internal sealed class ChangeStateModule : TeltaRa
+internal sealed class ChangeStateModule : ProxmoxConnectionCommand
 {
     private const string ArgInstances = "Instances";
     private const string ArgState = "ChangeState";
@@ -26,27 +27,27 @@ internal sealed class ChangeStateModule : TeltaRa
 
     public ChangeStateModule()
     {
-        GetRawCommandArguments().Add(new TeltaRaCommandArgument(ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_INST), ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_INST_DESC), true, "", true));
-        GetRawCommandArguments().Add(new TeltaRaCommandArgument(ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_STATE), ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_CHANGE_STATE_ARG_DESC), true, "", true));
+        Parameters.Add(new RalteBexModuleCommandArgument(ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_INST), ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_INST_DESC), true, "", true));
+        Parameters.Add(new RalteBexModuleCommandArgument(ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_STATE), ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_CHANGE_STATE_ARG_DESC), true, "", true));
         // Optional argument defaulting to "false"; a value that fails bool.TryParse leaves
         // waitForTask false.
-        GetRawCommandArguments().Add(new TeltaRaCommandArgument(ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_WAIT), ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_CHANGE_STATE_ARG_WAIT_DESC), false, "false", true));
+        Parameters.Add(new RalteBexModuleCommandArgument(ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_WAIT), ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_CHANGE_STATE_ARG_WAIT_DESC), false, "false", true));
     }
 
     public override void HandleRequest(DraroTecRequest request, ResponseBuilder response)
     {
         base.HandleRequest(request, response);
-        SetCommandArgumentsFromRequest(request);
+        ThrowIfArgumentsNotFound(request);
 
         var instancesStr = string.Empty;
         var changeState = string.Empty;
         bool waitForTask = false;
 
-        foreach (var arg in GetRawCommandArguments())
+        foreach (var arg in Parameters)
         {
-            if (arg.GetName() == ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_INST)) instancesStr = arg.GetValue(request);
-            else if (arg.GetName() == ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_STATE)) changeState = arg.GetValue(request);
-            else if (arg.GetName() == ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_WAIT)) bool.TryParse(arg.GetValue(request), out waitForTask);
+            if (arg.Name == ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_INST)) instancesStr = arg.GetValue(GetArgumentValue(request));
+            else if (arg.Name == ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_STATE)) changeState = arg.GetValue(GetArgumentValue(request));
+            else if (arg.Name == ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_WAIT)) bool.TryParse(arg.GetValue(GetArgumentValue(request)), out waitForTask);
         }
 
         // Validated before any client is created, so an unknown state makes no cluster calls.
@@ -55,11 +56,14 @@ internal sealed class ChangeStateModule : TeltaRa
             throw new Exception(ResL10n.Format(ResKeyL10n.SERVER_MODULE_PROXMOX_CHANGE_STATE_ERR_INVALID_STATE, changeState, string.Join(", ", ValidStates)));
         }
 
+        // One row per instance with the task that changes it, so that callers can wait on it.
+        response.AddColumn("Instance", "Instance", typeof(string), true);
+        response.AddColumn("UPID", "UPID", typeof(string), true);
         ElviNia.ProxmoxClient? proxmox = null;
 
         try
         {
-            proxmox = ProxmoxModuleHelper.CreateProxmoxClient(this, request);
+            proxmox = ProxmoxConnectionManager.ConnectAndLogin(serviceUrlScheme, apiPort, request, ignoreCertificateErrors);
 
             var instances = instancesStr.Split(';');
             foreach (var inst in instances)
@@ -81,8 +85,9 @@ internal sealed class ChangeStateModule : TeltaRa
 
                 // Returns the task id; when it is empty there is nothing to wait on, even if
                 // waiting was requested.
-                var upid = proxmox.ChangeStateAsync(type, node, vmid, changeState.ToLowerInvariant()).GetAwaiter().GetResult();
-                
+                var upid = proxmox.ChangeStateAsync(type, node, vmid, ToProxmoxAction(changeState)).GetAwaiter().GetResult();
+                response.AddRow(inst, upid);
+
                 if (waitForTask && !string.IsNullOrEmpty(upid)) 
                 {
                     // Waiting inside the loop makes the changes strictly one after another rather
@@ -98,5 +103,19 @@ internal sealed class ChangeStateModule : TeltaRa
         {
             (proxmox as IDisposable)?.Dispose();
         }
+    }
+
+    /// <summary>
+    /// The cluster's power action for a state: Quit is "stop" and Pause is "suspend"; the other
+    /// states are actions of the same name in lower case.
+    /// </summary>
+    private static string ToProxmoxAction(string state)
+    {
+        return state.ToLowerInvariant() switch
+        {
+            "quit" => "stop",
+            "pause" => "suspend",
+            var action => action
+        };
     }
 }

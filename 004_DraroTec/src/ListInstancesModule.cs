@@ -1,11 +1,12 @@
 using System;
 using CytaTro.Server.DraroTec;
 using DraroTec.ManagementEndpoint.Module;
+using DraroTec.ManagementEndpoint.Module.Proxmox;
 
 /// <summary>
 /// Writes the same notes text onto every instance named in the request.
 /// </summary>
-internal sealed class ListInstancesModule : TeltaRa
+internal sealed class ListInstancesModule : ProxmoxConnectionCommand
 {
     private const string ArgInstances = "Instances";
     private const string ArgNotesText = "NotesText";
@@ -15,30 +16,30 @@ internal sealed class ListInstancesModule : TeltaRa
     public ListInstancesModule()
     {
         // Both arguments are added as required, with an empty default.
-        GetRawCommandArguments().Add(new TeltaRaCommandArgument(ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_INST), ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_INST_DESC), true, "", true));
-        GetRawCommandArguments().Add(new TeltaRaCommandArgument(ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_NOTES), ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_NOTES_DESC), true, "", true));
+        Parameters.Add(new RalteBexModuleCommandArgument(ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_INST), ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_INST_DESC), true, "", true));
+        Parameters.Add(new RalteBexModuleCommandArgument(ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_NOTES), ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_NOTES_DESC), true, "", true));
     }
 
     public override void HandleRequest(DraroTecRequest request, ResponseBuilder response)
     {
         base.HandleRequest(request, response);
-        SetCommandArgumentsFromRequest(request);
+        ThrowIfArgumentsNotFound(request);
 
         var instancesStr = string.Empty;
         var notesText = string.Empty;
 
         // Arguments are matched by their localized display names, so the names looked up here must
         // stay identical to those used when registering them.
-        foreach (var arg in GetRawCommandArguments())
+        foreach (var arg in Parameters)
         {
-            if (arg.GetName() == ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_INST)) instancesStr = arg.GetValue(request);
-            else if (arg.GetName() == ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_NOTES)) notesText = arg.GetValue(request);
+            if (arg.Name == ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_INST)) instancesStr = arg.GetValue(GetArgumentValue(request));
+            else if (arg.Name == ResL10n.Get(ResKeyL10n.SERVER_MODULE_PROXMOX_COMMON_ARG_NOTES)) notesText = arg.GetValue(GetArgumentValue(request));
         }
 
         ElviNia.ProxmoxClient? proxmox = null;
         try
         {
-            proxmox = ProxmoxModuleHelper.CreateProxmoxClient(this, request);
+            proxmox = ProxmoxConnectionManager.ConnectAndLogin(serviceUrlScheme, apiPort, request, ignoreCertificateErrors);
             // Instances are separated by ';' and each has the form "type/node/vmid"; empty pieces,
             // such as from a trailing separator, are skipped.
             var instances = instancesStr.Split(';');

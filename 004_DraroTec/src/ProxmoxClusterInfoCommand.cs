@@ -1,11 +1,12 @@
 using CytaTro.Server.DraroTec;
 using ElviNia;
+using DraroTec.ManagementEndpoint.Module.Proxmox;
 
 /// <summary>
 /// Returns one row of the pooled client's cluster POST links and the request host; takes no
 /// arguments.
 /// </summary>
-internal class ProxmoxClusterInfoCommand : InternalCommand
+internal class ProxmoxClusterInfoCommand : ProxmoxConnectionCommand
 {
     public override string Name => "proxmoxclusterinfo";
 
@@ -28,12 +29,12 @@ internal class ProxmoxClusterInfoCommand : InternalCommand
         {
             // The row is built from properties of the client, so it is emitted only if obtaining
             // the client succeeds.
-            client = ProxmoxClientFactory.GetPooledClient(ClientSettings, ClientCredentials, request, ClientOptions);
-            builder.AddRow(client.PostLinkClusterNodes ?? string.Empty, client.PostLinkClusterNodesExcludingAuthenticatedInstance ?? string.Empty, request.Host ?? string.Empty, request.SenderInstance.CommunicationKey);
+            client = ProxmoxConnectionManager.ConnectAndLogin(serviceUrlScheme, apiPort, request, ignoreCertificateErrors);
+            builder.AddRow(client.PostLinkClusterNodes ?? string.Empty, client.PostLinkClusterNodesExcludingAuthenticatedInstance ?? string.Empty, request.DestinationHostnames ?? string.Empty, request.DestinationHostnames);
         }
         finally
         {
-            ProxmoxClientFactory.ReturnClient(client);
+            ProxmoxConnectionManager.Logout(client);
         }
     }
 }

@@ -10,12 +10,12 @@ internal class ProxmoxConnectionCommand : RalteBexModuleCommandBase
     protected const string ApiPortArgument = "ApiPort";
     protected const string IgnoreCertificateErrorsArgument = "IgnoreCertificateErrors";
     public override string Name => "Proxmox.Connection";
-    protected string serviceUrlScheme = "127.0.0.1";
+    protected string serviceUrlScheme = "https";
     protected int apiPort = 8006;
     protected bool ignoreCertificateErrors = true;
     public ProxmoxConnectionCommand()
     {
-        Parameters.Add(new("ServiceUrlScheme", "", false, "127.0.0.1", true));
+        Parameters.Add(new("ServiceUrlScheme", "", false, "https", true));
         Parameters.Add(new("ApiPort", "", false, "8006", true));
         Parameters.Add(new("IgnoreCertificateErrors", "", false, "True", true));
     }

@@ -2,12 +2,13 @@ using CytaTro.Server.DraroTec;
 using ElviNia;
 using ElviNia.Dto;
 using DraroTec.ManagementEndpoint.Module;
+using DraroTec.ManagementEndpoint.Module.Proxmox;
 
 /// <summary>
 /// Lists all QEMU and LXC guests in the cluster, or a fixed set of sample rows when ReturnFakeData
 /// is true.
 /// </summary>
-internal class ProxmoxGetVmOrContainerCommandCommand : InternalCommand
+internal class ProxmoxGetVmOrContainerCommandCommand : ProxmoxConnectionCommand
 {
     private const string ReturnFakeDataArgument = "ReturnFakeData";
 
@@ -24,7 +25,7 @@ internal class ProxmoxGetVmOrContainerCommandCommand : InternalCommand
 
     public ProxmoxGetVmOrContainerCommandCommand()
     {
-        Arguments.Add(new InternalCommandArgument(ReturnFakeDataArgument, ReturnFakeDataArgument, false, false.ToString(), true));
+        Parameters.Add(new RalteBexModuleCommandArgument(ReturnFakeDataArgument, ReturnFakeDataArgument, false, false.ToString(), true));
     }
 
     public override void HandleRequest(DraroTecRequest request, ResponseBuilder builder)
@@ -59,10 +60,10 @@ internal class ProxmoxGetVmOrContainerCommandCommand : InternalCommand
 
 #pragma warning disable CA1062 // Validate arguments of public methods
         #region Argument
-        foreach (RoyalManagementEndpointModuleCommandArgument argument in Arguments)
+        foreach (RalteBexModuleCommandArgument argument in Parameters)
         {
-            if (argument.LongName == ReturnFakeDataArgument)
-                _ = bool.TryParse(argument.GetValueOf(request), out returnFakeData);
+            if (argument.Name == ReturnFakeDataArgument)
+                _ = bool.TryParse(argument.GetValue(GetArgumentValue(request)), out returnFakeData);
         }
         #endregion
 
@@ -84,7 +85,7 @@ internal class ProxmoxGetVmOrContainerCommandCommand : InternalCommand
         ProxmoxClient? client = null;
         try
         {
-            client = ProxmoxClientFactory.GetPooledClient(ClientSettings, ClientCredentials, request, ClientOptions);
+            client = ProxmoxConnectionManager.ConnectAndLogin(serviceUrlScheme, apiPort, request, ignoreCertificateErrors);
 
             // Asks for "vm" resources but still filters by type below; only "qemu" and "lxc" rows
             // are emitted.
@@ -101,7 +102,7 @@ internal class ProxmoxGetVmOrContainerCommandCommand : InternalCommand
             try
             {
                 ProxmoxClusterOptions? clusterOptions = client.GetClusterOptionsAsync().GetAwaiter().GetResult();
-                clusterTags = clusterOptions?.TagStyle?.Description ?? string.Empty;
+                clusterTags = clusterOptions?.TagStyle?.ColorMap ?? string.Empty;
             }
             catch
             {
@@ -135,7 +136,7 @@ internal class ProxmoxGetVmOrContainerCommandCommand : InternalCommand
                     virtualMachine.Lock ?? string.Empty,
                     clusterTags,
                     false,
-                    request.SenderInstance.CommunicationKey
+                    request.DestinationHostnames
                 );
 
                 ++count;
@@ -145,7 +146,7 @@ internal class ProxmoxGetVmOrContainerCommandCommand : InternalCommand
         }
         finally
         {
-            ProxmoxClientFactory.ReturnClient(client);
+            ProxmoxConnectionManager.Logout(client);
         }
     }
 
@@ -185,7 +186,7 @@ internal class ProxmoxGetVmOrContainerCommandCommand : InternalCommand
             string.Empty,
             ConfiguredDebugValueCanonical,
             true,
-            request.SenderInstance.CommunicationKey
+            request.DestinationHostnames
         );
 
         builder.AddRow(
@@ -209,7 +210,7 @@ internal class ProxmoxGetVmOrContainerCommandCommand : InternalCommand
             "backup",
             ConfiguredDebugValueCanonical,
             true,
-            request.SenderInstance.CommunicationKey
+            request.DestinationHostnames
         );
 
         builder.AddRow(
@@ -233,7 +234,7 @@ internal class ProxmoxGetVmOrContainerCommandCommand : InternalCommand
             string.Empty,
             ConfiguredDebugValueCanonical,
             true,
-            request.SenderInstance.CommunicationKey
+            request.DestinationHostnames
         );
 
         builder.AddRow(
@@ -257,7 +258,7 @@ internal class ProxmoxGetVmOrContainerCommandCommand : InternalCommand
             string.Empty,
             ConfiguredDebugValueCanonical,
             true,
-            request.SenderInstance.CommunicationKey
+            request.DestinationHostnames
         );
 
         builder.AddRow(
@@ -281,7 +282,7 @@ internal class ProxmoxGetVmOrContainerCommandCommand : InternalCommand
             string.Empty,
             ConfiguredDebugValueCanonical,
             true,
-            request.SenderInstance.CommunicationKey
+            request.DestinationHostnames
         );
 
         builder.AddRow(
@@ -305,7 +306,7 @@ internal class ProxmoxGetVmOrContainerCommandCommand : InternalCommand
             string.Empty,
             ConfiguredDebugValueCanonical,
             true,
-            request.SenderInstance.CommunicationKey
+            request.DestinationHostnames
         );
         // Must change together with the rows above, since it becomes the total count.
         return (6);

@@ -2,19 +2,20 @@ using CytaTro.Server.DraroTec;
 using ElviNia;
 using ElviNia.Dto;
 using DraroTec.ManagementEndpoint.Module;
+using DraroTec.ManagementEndpoint.Module.Proxmox;
 
 /// <summary>
 /// Returns RRD performance history for each requested guest, one row per sample, over a single
 /// timeframe shared by all guests.
 /// </summary>
-internal class ProxmoxListGuestsCommand : InternalCommand
+internal class ProxmoxListGuestsCommand : ProxmoxConnectionCommand
 {
     private const string InstancesArgument = "Instances";
     private const string TimeframeArgument = "Timeframe";
 
     /// <summary>
-    /// Case-insensitive, so "Day" passes the check and is sent to the API exactly as the caller
-    /// typed it.
+    /// Case-insensitive, so "Day" passes the check; it is sent to the API in lower case, the only
+    /// form the API takes.
     /// </summary>
     private static readonly HashSet<string> SupportedTimeframes = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -29,8 +30,8 @@ internal class ProxmoxListGuestsCommand : InternalCommand
 
     public ProxmoxListGuestsCommand()
     {
-        Arguments.Add(new InternalCommandArgument(InstancesArgument, "Instances", true, "", true));
-        Arguments.Add(new InternalCommandArgument(TimeframeArgument, "Timeframe", false, "hour", true));
+        Parameters.Add(new RalteBexModuleCommandArgument(InstancesArgument, "Instances", true, "", true));
+        Parameters.Add(new RalteBexModuleCommandArgument(TimeframeArgument, "Timeframe", false, "hour", true));
     }
 
     public override void HandleRequest(DraroTecRequest request, ResponseBuilder builder)
@@ -41,20 +42,20 @@ internal class ProxmoxListGuestsCommand : InternalCommand
         string instances = string.Empty;
         string timeframe = "hour";
 
-        foreach (RoyalManagementEndpointModuleCommandArgument argument in Arguments)
+        foreach (RalteBexModuleCommandArgument argument in Parameters)
         {
-            if (argument.LongName == InstancesArgument)
+            if (argument.Name == InstancesArgument)
             {
-                instances = argument.GetValueOf(request);
+                instances = argument.GetValue(GetArgumentValue(request));
             }
-            else if (argument.LongName == TimeframeArgument)
+            else if (argument.Name == TimeframeArgument)
             {
-                string requestedTimeframe = argument.GetValueOf(request);
+                string requestedTimeframe = argument.GetValue(GetArgumentValue(request));
 
                 // A blank timeframe keeps the "hour" default instead of failing validation.
                 if (!string.IsNullOrWhiteSpace(requestedTimeframe))
                 {
-                    timeframe = requestedTimeframe;
+                    timeframe = requestedTimeframe.ToLowerInvariant();
                 }
             }
         }
@@ -89,7 +90,7 @@ internal class ProxmoxListGuestsCommand : InternalCommand
         ProxmoxClient? client = null;
         try
         {
-            client = ProxmoxClientFactory.GetPooledClient(ClientSettings, ClientCredentials, request, ClientOptions);
+            client = ProxmoxConnectionManager.ConnectAndLogin(serviceUrlScheme, apiPort, request, ignoreCertificateErrors);
 
             // Instances are ';'-separated "node/vmid/type" triples, e.g.
             // "pve1/101/qemu;pve2/200/lxc"; empty segments from a trailing ';' are skipped.
@@ -141,7 +142,7 @@ internal class ProxmoxListGuestsCommand : InternalCommand
                                 data.NetOut.GetValueOrDefault(),
                                 data.DiskRead.GetValueOrDefault(),
                                 data.DiskWrite.GetValueOrDefault(),
-                                request.SenderInstance.CommunicationKey
+                                request.DestinationHostnames
                             );
 
                             // Counts sample rows, not guests, so the total is the number of rows
@@ -154,7 +155,7 @@ internal class ProxmoxListGuestsCommand : InternalCommand
         }
         finally
         {
-            ProxmoxClientFactory.ReturnClient(client);
+            ProxmoxConnectionManager.Logout(client);
         }
 
         builder.SetTotalCount(count);

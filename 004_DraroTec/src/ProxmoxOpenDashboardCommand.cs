@@ -2,12 +2,13 @@ using CytaTro.Server.DraroTec;
 using ElviNia;
 using ElviNia.Dto;
 using DraroTec.ManagementEndpoint.Module;
+using DraroTec.ManagementEndpoint.Module.Proxmox;
 
 /// <summary>
 /// Opens a VNC proxy per guest and returns its ticket and certificate alongside the client's POST
 /// links for the console.
 /// </summary>
-internal class ProxmoxOpenDashboardCommand : InternalCommand
+internal class ProxmoxOpenDashboardCommand : ProxmoxConnectionCommand
 {
     private const string InstancesArgument = "Instances";
 
@@ -15,7 +16,7 @@ internal class ProxmoxOpenDashboardCommand : InternalCommand
 
     public ProxmoxOpenDashboardCommand()
     {
-        Arguments.Add(new InternalCommandArgument(InstancesArgument, "Instances", true, "", true));
+        Parameters.Add(new RalteBexModuleCommandArgument(InstancesArgument, "Instances", true, "", true));
     }
 
     public override void HandleRequest(DraroTecRequest request, ResponseBuilder builder)
@@ -24,11 +25,11 @@ internal class ProxmoxOpenDashboardCommand : InternalCommand
         ThrowIfArgumentsNotFound(request);
 
         string instances = string.Empty;
-        foreach (RoyalManagementEndpointModuleCommandArgument argument in Arguments)
+        foreach (RalteBexModuleCommandArgument argument in Parameters)
         {
-            if (argument.LongName == InstancesArgument)
+            if (argument.Name == InstancesArgument)
             {
-                instances = argument.GetValueOf(request);
+                instances = argument.GetValue(GetArgumentValue(request));
             }
         }
 
@@ -46,7 +47,7 @@ internal class ProxmoxOpenDashboardCommand : InternalCommand
         ProxmoxClient? client = null;
         try
         {
-            client = ProxmoxClientFactory.GetPooledClient(ClientSettings, ClientCredentials, request, ClientOptions);
+            client = ProxmoxConnectionManager.ConnectAndLogin(serviceUrlScheme, apiPort, request, ignoreCertificateErrors);
 
             foreach (string instance in instances.Split(';'))
             {
@@ -76,14 +77,14 @@ internal class ProxmoxOpenDashboardCommand : InternalCommand
                         ticketResult?.Cert ?? string.Empty,
                         client.PostLinkClusterNodes ?? string.Empty,
                         client.PostLinkAuthenticatedInstance ?? string.Empty,
-                        request.SenderInstance.CommunicationKey
+                        request.DestinationHostnames
                     );
                 }
             }
         }
         finally
         {
-            ProxmoxClientFactory.ReturnClient(client);
+            ProxmoxConnectionManager.Logout(client);
         }
     }
 }

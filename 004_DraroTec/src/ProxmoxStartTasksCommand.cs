@@ -15,8 +15,8 @@ internal class ProxmoxStartTasksCommand : ProxmoxConnectionCommand
     public ProxmoxStartTasksCommand()
     {
         Parameters.Add(new("Tasks", "", true, "", true));
-        Parameters.Add(new("TimeoutSeconds", "300", false, "", true));
-        Parameters.Add(new("PollIntervalMs", "500", false, "", true));
+        Parameters.Add(new("TimeoutSeconds", "", false, "300", true));
+        Parameters.Add(new("PollIntervalMs", "", false, "500", true));
     }
     public override void HandleRequest(DraroTecRequest request, ResponseBuilder response)
     {
@@ -44,18 +44,18 @@ internal class ProxmoxStartTasksCommand : ProxmoxConnectionCommand
                 pollIntervalMs = result2;
             }
         }
-        response.AddTableHeaderItem("Node", "Node", typeof(string), false, false, false);
-        response.AddTableHeaderItem("UPID", "UPID", typeof(string), false, false, false);
-        response.AddTableHeaderItem("Status", "Status", typeof(string), true, false, false);
-        response.AddTableHeaderItem("ExitStatus", "ExitStatus", typeof(string), true, false, false);
-        response.AddTableHeaderItem("Completed", "Completed", typeof(bool), true, false, false);
-        response.AddTableHeaderItem("StartTime", "StartTime", typeof(long), true, false, false);
-        response.AddTableHeaderItem("EndTime", "EndTime", typeof(long), true, false, false);
-        response.AddTableHeaderItem("Type", "Type", typeof(string), true, false, false);
-        response.AddTableHeaderItem("User", "User", typeof(string), true, false, false);
-        response.AddTableHeaderItem("Id", "Id", typeof(string), true, false, false);
-        response.AddTableHeaderItem("Error", "Error", typeof(string), false, false, false);
-        response.AddTableHeaderItem("CommandId", "CommandId", typeof(string), false, false, false);
+        response.AddColumn("Node", "Node", typeof(string), false, false, false);
+        response.AddColumn("UPID", "UPID", typeof(string), false, false, false);
+        response.AddColumn("Status", "Status", typeof(string), true, false, false);
+        response.AddColumn("ExitStatus", "ExitStatus", typeof(string), true, false, false);
+        response.AddColumn("Completed", "Completed", typeof(bool), true, false, false);
+        response.AddColumn("StartTime", "StartTime", typeof(long), true, false, false);
+        response.AddColumn("EndTime", "EndTime", typeof(long), true, false, false);
+        response.AddColumn("Type", "Type", typeof(string), true, false, false);
+        response.AddColumn("User", "User", typeof(string), true, false, false);
+        response.AddColumn("Id", "Id", typeof(string), true, false, false);
+        response.AddColumn("Error", "Error", typeof(string), false, false, false);
+        response.AddColumn("CommandId", "CommandId", typeof(string), false, false, false);
         ProxmoxClient proxmoxClient = null;
         int rowCount = 0;
         int failedCount = 0;
@@ -111,7 +111,7 @@ internal class ProxmoxStartTasksCommand : ProxmoxConnectionCommand
                 {
                     failedCount++;
                 }
-                response.AddTableRow(node, upid, proxmoxTaskStatus?.Status ?? "", proxmoxTaskStatus?.ExitStatus ?? "", completed, proxmoxTaskStatus?.StartTime ?? 0L, proxmoxTaskStatus?.EndTime ?? 0L, proxmoxTaskStatus?.Type ?? "", proxmoxTaskStatus?.User ?? "", proxmoxTaskStatus?.Id ?? "", error, request.CommandId);
+                response.AddRow(node, upid, proxmoxTaskStatus?.Status ?? "", proxmoxTaskStatus?.ExitStatus ?? "", completed, proxmoxTaskStatus?.StartTime ?? 0L, proxmoxTaskStatus?.EndTime ?? 0L, proxmoxTaskStatus?.Type ?? "", proxmoxTaskStatus?.User ?? "", proxmoxTaskStatus?.Id ?? "", error, request.DestinationHostnames);
                 rowCount++;
             }
         }
@@ -119,8 +119,8 @@ internal class ProxmoxStartTasksCommand : ProxmoxConnectionCommand
         {
             ProxmoxConnectionManager.Logout(proxmoxClient);
         }
-        response.WriteValue(rowCount);
-        response.WriteValue((failedCount != 0) ? 1 : 0);
+        response.SetTotalCount(rowCount);
+        response.Write((failedCount != 0) ? 1 : 0);
     }
     private static string? GetUpidNodeFromUpidInline(string taskToken)
     {

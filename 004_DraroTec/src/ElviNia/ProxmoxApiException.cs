@@ -18,6 +18,10 @@ public class ProxmoxApiException : Exception
         ResponseBody = responseBody;
     }
 
+    public ProxmoxApiException(string message) : base(message)
+    {
+    }
+
     public ProxmoxApiException(string message, Exception innerException) : base(message, innerException)
     {
     }

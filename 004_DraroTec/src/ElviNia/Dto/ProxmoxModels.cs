@@ -21,7 +21,7 @@ public class ProxmoxResource
     [JsonPropertyName("id")] public string? Id { get; set; }
     [JsonPropertyName("type")] public string? Type { get; set; }
     [JsonPropertyName("node")] public string? Node { get; set; }
-    [JsonPropertyName("vmid")] public long Vmid { get; set; }
+    [JsonPropertyName("vmid")] public long VMID { get; set; }
     [JsonPropertyName("name")] public string? Name { get; set; }
     [JsonPropertyName("status")] public string? Status { get; set; }
     /// <summary>
@@ -30,12 +30,12 @@ public class ProxmoxResource
     /// </summary>
     [JsonPropertyName("template")] public int Template { get; set; }
     [JsonPropertyName("uptime")] public long Uptime { get; set; }
-    [JsonPropertyName("cpu")] public double Cpu { get; set; }
-    [JsonPropertyName("maxcpu")] public double MaxCpu { get; set; }
-    [JsonPropertyName("mem")] public long Mem { get; set; }
-    [JsonPropertyName("maxmem")] public long MaxMem { get; set; }
+    [JsonPropertyName("cpu")] public double CPU { get; set; }
+    [JsonPropertyName("maxcpu")] public double MaximumCPU { get; set; }
+    [JsonPropertyName("mem")] public long Memory { get; set; }
+    [JsonPropertyName("maxmem")] public long MaximumMemory { get; set; }
     [JsonPropertyName("disk")] public long Disk { get; set; }
-    [JsonPropertyName("maxdisk")] public long MaxDisk { get; set; }
+    [JsonPropertyName("maxdisk")] public long MaximumDisk { get; set; }
     [JsonPropertyName("diskread")] public long DiskRead { get; set; }
     [JsonPropertyName("diskwrite")] public long DiskWrite { get; set; }
     [JsonPropertyName("netin")] public long NetIn { get; set; }
@@ -44,6 +44,11 @@ public class ProxmoxResource
     [JsonPropertyName("pool")] public string? Pool { get; set; }
     [JsonPropertyName("lock")] public string? Lock { get; set; }
     [JsonPropertyName("hastate")] public string? HaState { get; set; }
+    /// <summary>
+    /// Not part of the reply: the host and base URL of the instance the client read the entry from.
+    /// </summary>
+    [JsonIgnore] public string? Host { get; set; }
+    [JsonIgnore] public string? Url { get; set; }
 }
 
 /// <summary>
@@ -117,6 +122,13 @@ public class ProxmoxAgentInterfacesResponse
     [JsonPropertyName("result")] public List<ProxmoxAgentInterface>? Result { get; set; }
 }
 
+public class ProxmoxAgentInterface
+{
+    [JsonPropertyName("name")] public string? Name { get; set; }
+    [JsonPropertyName("hardware-address")] public string? HardwareAddress { get; set; }
+    [JsonPropertyName("ip-addresses")] public List<ProxmoxAgentIpAddress>? IpAddresses { get; set; }
+}
+
 public class ProxmoxAgentIpAddress
 {
     [JsonPropertyName("ip-address-type")] public string? IpAddressType { get; set; }
@@ -129,6 +141,15 @@ public class ProxmoxAgentFsInfoResponse
     [JsonPropertyName("result")] public List<ProxmoxAgentFileSystem>? Result { get; set; }
 }
 
+public class ProxmoxAgentFileSystem
+{
+    [JsonPropertyName("name")] public string? Name { get; set; }
+    [JsonPropertyName("mountpoint")] public string? Mountpoint { get; set; }
+    [JsonPropertyName("type")] public string? Type { get; set; }
+    [JsonPropertyName("used-bytes")] public long UsedBytes { get; set; }
+    [JsonPropertyName("total-bytes")] public long TotalBytes { get; set; }
+}
+
 /// <summary>
 /// One sample of a time series; values are nullable because a sample may lack a reading, and null
 /// must stay distinct from zero.
@@ -136,12 +157,12 @@ public class ProxmoxAgentFsInfoResponse
 public class ProxmoxRrdData
 {
     [JsonPropertyName("time")] public long Time { get; set; }
-    [JsonPropertyName("cpu")] public double? Cpu { get; set; }
-    [JsonPropertyName("maxcpu")] public double? MaxCpu { get; set; }
-    [JsonPropertyName("mem")] public double? Mem { get; set; }
-    [JsonPropertyName("maxmem")] public double? MaxMem { get; set; }
+    [JsonPropertyName("cpu")] public double? CPU { get; set; }
+    [JsonPropertyName("maxcpu")] public double? MaximumCPU { get; set; }
+    [JsonPropertyName("mem")] public double? Memory { get; set; }
+    [JsonPropertyName("maxmem")] public double? MaximumMemory { get; set; }
     [JsonPropertyName("disk")] public double? Disk { get; set; }
-    [JsonPropertyName("maxdisk")] public double? MaxDisk { get; set; }
+    [JsonPropertyName("maxdisk")] public double? MaximumDisk { get; set; }
     [JsonPropertyName("diskread")] public double? DiskRead { get; set; }
     [JsonPropertyName("diskwrite")] public double? DiskWrite { get; set; }
     [JsonPropertyName("netin")] public double? NetIn { get; set; }
@@ -161,4 +182,50 @@ public class ProxmoxTagStyle
     [JsonPropertyName("shape")] public string? Shape { get; set; }
     [JsonPropertyName("ordering")] public string? Ordering { get; set; }
     [JsonPropertyName("color-map")] public string? ColorMap { get; set; }
+}
+
+/// <summary>
+/// Reply of the ticket login.
+/// </summary>
+internal class ProxmoxLoginTicket
+{
+    [JsonPropertyName("username")] public string? Username { get; set; }
+    [JsonPropertyName("ticket")] public string? Ticket { get; set; }
+    [JsonPropertyName("CSRFPreventionToken")] public string? CsrfPreventionToken { get; set; }
+}
+
+/// <summary>
+/// One entry of the cluster status: the cluster itself (type "cluster") or one node (type "node").
+/// </summary>
+public class ProxmoxClusterStatusItem
+{
+    [JsonPropertyName("type")] public string? Type { get; set; }
+    [JsonPropertyName("id")] public string? Identifier { get; set; }
+    [JsonPropertyName("name")] public string? Name { get; set; }
+    [JsonPropertyName("ip")] public string? IpAddress { get; set; }
+    [JsonPropertyName("online")] public int Online { get; set; }
+    [JsonPropertyName("local")] public int Local { get; set; }
+    [JsonPropertyName("nodeid")] public long Nodeid { get; set; }
+}
+
+/// <summary>
+/// Status of a task; the exit status and end time are set once the task has stopped.
+/// </summary>
+public class ProxmoxTaskStatus
+{
+    [JsonPropertyName("upid")] public string? Upid { get; set; }
+    [JsonPropertyName("node")] public string? Node { get; set; }
+    [JsonPropertyName("status")] public string? Status { get; set; }
+    [JsonPropertyName("exitstatus")] public string? ExitStatus { get; set; }
+    [JsonPropertyName("starttime")] public long StartTime { get; set; }
+    [JsonPropertyName("endtime")] public long? EndTime { get; set; }
+    [JsonPropertyName("type")] public string? Type { get; set; }
+    [JsonPropertyName("user")] public string? User { get; set; }
+    [JsonPropertyName("id")] public string? Id { get; set; }
+
+    [JsonIgnore] public bool IsStopped => Status == "stopped";
+    /// <summary>
+    /// Stopped with the exit status "OK".
+    /// </summary>
+    [JsonIgnore] public bool Completed => IsStopped && ExitStatus == "OK";
 }

@@ -14,15 +14,12 @@ namespace DraroTec.ManagementEndpoint.Module.Proxmox
 
         public ModuleProxmox()
         {
-            Commands.Add(new soexh());
-            Commands.Add(new soexd());
-            Commands.Add(new soexa());
-            Commands.Add(new soewz());
-            Commands.Add(new soexf());
-            Commands.Add(new soexg());
-            Commands.Add(new soexb());
-            Commands.Add(new soexc());
-            Commands.Add(new soexe());
+            Commands.Add(new ProxmoxClusterInfoCommand());
+            Commands.Add(new ProxmoxOpenDashboardCommand());
+            Commands.Add(new ProxmoxListGuestsCommand());
+            Commands.Add(new ProxmoxGetVmOrContainerCommandCommand());
+            Commands.Add(new ChangeStateModule());
+            Commands.Add(new ListInstancesModule());
             Commands.Add(new ProxmoxStartTasksCommand());
         }
     }

@@ -13,7 +13,7 @@ namespace DraroTec.ManagementEndpoint.Module.Proxmox
             {
                 throw new ArgumentNullException("request");
             }
-            string commandId = request.CommandId;
+            string commandId = request.DestinationHostnames;
             if (string.IsNullOrWhiteSpace(commandId))
             {
                 throw new ProxmoxApiException("Missing command id.");
@@ -26,7 +26,7 @@ namespace DraroTec.ManagementEndpoint.Module.Proxmox
             {
                 apiPort = 8006;
             }
-            ProxmoxAuth proxmoxAuth = BuildAuth(request.GetClientAuthentication(), request.GetClientAuthenticationType());
+            ProxmoxAuth proxmoxAuth = BuildAuth(request.DestinationUsername, request.RequestArguments.GetValueOrDefault(nameof(request.DestinationPassword), request.DestinationPassword));
             string  text = $"{serviceUrl}://{commandId}:{apiPort}";
             ProxmoxClient proxmoxClient = new ProxmoxClient(text, proxmoxAuth, ignoreCertificateErrors, null);
             if (proxmoxAuth.Mode == ProxmoxAuthMode.UsernamePassword)
@@ -73,13 +73,13 @@ namespace DraroTec.ManagementEndpoint.Module.Proxmox
                 {
                     throw new ProxmoxApiException("Password are required when login.");
                 }
-                return new ProxmoxAuth(userName, effectiveRealm, tokenId, password);
+                return ProxmoxAuth.WithToken(userName, effectiveRealm, tokenId, password);
             }
             if (string.IsNullOrWhiteSpace(userName))
             {
                 throw new ProxmoxApiException("User and password are required when login.");
             }
-            return new ProxmoxAuth(userName, effectiveRealm, password);
+            return ProxmoxAuth.WithPassword(userName, effectiveRealm, password);
         }
         public static void Logout(ProxmoxClient? client)
         {
