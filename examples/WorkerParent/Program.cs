@@ -1,7 +1,7 @@
 namespace WorkerParent;
 
 /// <summary>
-/// Usage: WorkerParent freerdp [options]. The first argument picks the worker; the rest go to that
+/// Usage: WorkerParent freerdp|vnc [options]. The first argument picks the worker; the rest go to that
 /// worker's driver.
 /// </summary>
 internal static class Program
@@ -12,8 +12,10 @@ internal static class Program
         {
             case "freerdp":
                 return await FreeRdpDemo.RunAsync(args[1..]).ConfigureAwait(false);
+            case "vnc":
+                return await VncDemo.RunAsync(args[1..]).ConfigureAwait(false);
             default:
-                Console.Error.WriteLine("Usage: WorkerParent freerdp [options]");
+                Console.Error.WriteLine("Usage: WorkerParent freerdp|vnc [options]");
                 return 2;
         }
     }
