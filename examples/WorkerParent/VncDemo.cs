@@ -144,7 +144,14 @@ internal sealed class VncDemo : IAsyncDisposable
 
     private Task<object?> HandleRequestAsync(ChannelMessage message, CancellationToken cancellationToken)
     {
+        // Kept once answered, so whoever waits on the request sees its effect (e.g. a freed buffer).
+        Task<object?> reply = AnswerRequest(message);
         Keep(message);
+        return reply;
+    }
+
+    private Task<object?> AnswerRequest(ChannelMessage message)
+    {
         switch (message.MessageType)
         {
             case WorkerMessageType.AuthenticationRequest:
