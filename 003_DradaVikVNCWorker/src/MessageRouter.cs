@@ -89,7 +89,7 @@ internal sealed class MessageRouter
 				FileTransferIdentifier fileTransferIdentifier = _channel.DeserializePayload<FileTransferIdentifier>(message.PayloadJson);
 				return new BooleanResult
 				{
-					Result = _host.GetSession()?.CancelFileTransfer(fileTransferIdentifier?.Identifier ?? 0) ?? false
+					Result = _host.GetSession()?.CancelFileTransfer(fileTransferIdentifier.Identifier) ?? false
 				};
 			}
 
@@ -98,7 +98,7 @@ internal sealed class MessageRouter
 				BeginFileDrag beginFileDrag = _channel.DeserializePayload<BeginFileDrag>(message.PayloadJson);
 				return new BooleanResult
 				{
-					Result = _host.GetSession()?.BeginFileDragToRemote(beginFileDrag?.LocalFilePaths ?? []) ?? false
+					Result = _host.GetSession()?.BeginFileDragToRemote(beginFileDrag.LocalFilePaths) ?? false
 				};
 			}
 
@@ -113,7 +113,7 @@ internal sealed class MessageRouter
 				RemoteFileDragIdentifier remoteFileDragIdentifier = _channel.DeserializePayload<RemoteFileDragIdentifier>(message.PayloadJson);
 				return new BooleanResult
 				{
-					Result = _host.GetSession()?.CancelRemoteFileDrag(remoteFileDragIdentifier?.Identifier ?? 0) ?? false
+					Result = _host.GetSession()?.CancelRemoteFileDrag(remoteFileDragIdentifier.Identifier) ?? false
 				};
 			}
 

@@ -15,8 +15,8 @@ internal sealed class ChangeStateModule : ProxmoxConnectionCommand
     private const string ArgWaitForTask = "WaitForTask";
 
     /// <summary>
-    /// Case-insensitive, so "start" and "START" both pass; the state is lower-cased before being
-    /// sent to the cluster.
+    /// Case-insensitive, so "start" and "START" both pass; the state is mapped to the cluster's
+    /// power action (ToProxmoxAction) before being sent.
     /// </summary>
     private static readonly HashSet<string> ValidStates = new(StringComparer.OrdinalIgnoreCase)
     {

@@ -3,8 +3,8 @@ using ElviNia;
 using DraroTec.ManagementEndpoint.Module.Proxmox;
 
 /// <summary>
-/// Returns one row of the pooled client's cluster POST links and the request host; takes no
-/// arguments.
+/// Returns one row of the logged-in client's cluster POST links and the destination host; takes
+/// no arguments.
 /// </summary>
 internal class ProxmoxClusterInfoCommand : ProxmoxConnectionCommand
 {

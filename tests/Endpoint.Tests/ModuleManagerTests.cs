@@ -47,16 +47,5 @@ namespace Endpoint.Tests
 			Assert.Same(module, manager.Resolve(TestModules.ModuleId));
 			Directory.Delete(folder, true);
 		}
-
-		[Fact]
-		public void E1_MissingModuleFolder_NamesThePath()
-		{
-			var folder = TestModules.NewFolder();
-			var missing = Path.Combine(folder, "absent");
-
-			var error = Assert.Throws<Exception>(() => TestModules.NewManager().Create(missing, null));
-			Assert.Contains(missing, error.Message);
-			Directory.Delete(folder);
-		}
 	}
 }

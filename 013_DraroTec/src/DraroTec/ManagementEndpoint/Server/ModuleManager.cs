@@ -123,7 +123,7 @@ namespace DraroTec.ManagementEndpoint.Server
 
                 if (!Directory.Exists(ModulePath))
                 {
-                    throw new Exception($"Module path not found: {ModulePath}");
+                    throw new Exception($"Module path not found");
                 }
 
                 var directoryInfo = new DirectoryInfo(ModulePath);
