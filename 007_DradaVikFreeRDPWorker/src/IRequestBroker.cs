@@ -6,7 +6,7 @@ namespace DradaVik.FreeRDP.Worker;
 /// </summary>
 internal interface IRequestBroker
 {
-    Task<TResponse?> SendRequestAsync<TResponse>(Shared.WorkerMessageType messageType, object payload, CancellationToken cancellationToken = default);
+    Task<TResponse> SendRequestAsync<TResponse>(Shared.WorkerMessageType messageType, object payload, CancellationToken cancellationToken = default);
 
-    TResponse? SendRequest<TResponse>(Shared.WorkerMessageType messageType, object payload, CancellationToken cancellationToken = default);
+    TResponse SendRequest<TResponse>(Shared.WorkerMessageType messageType, object payload, CancellationToken cancellationToken = default);
 }

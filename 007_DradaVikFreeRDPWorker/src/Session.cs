@@ -52,9 +52,7 @@ internal sealed class Session : IDisposable
         // whether credential prompts go to the host.
         _armGatewayEnabled = Shared.GatewayAuthenticationPolicy.UsesTokenAuthentication(request.OptionsJson);
 
-        // The session keeps its own copy of the options, so these are freed once it exists.
-        using var options = new ValviRex.FreeRDPKit.FRDPOptions(request.OptionsJson);
-        var session = new ValviRex.FreeRDPKit.FRDPSession(options, _framebufferAllocator);
+        var session = new ValviRex.FreeRDPKit.FRDPSession(new ValviRex.FreeRDPKit.FRDPOptions(request.OptionsJson), _framebufferAllocator);
         var sessionDelegate = new ValviRex.FreeRDPKit.FRDPSessionDelegate
         {
             ConnectionStatusDidChange = HandleConnectionStatusDidChange,
