@@ -1,4 +1,3 @@
-using System.Data;
 using System.Globalization;
 using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
@@ -14,10 +13,9 @@ using static Libraries.Program;
 namespace Libraries;
 
 /// <summary>
-/// Usage: Libraries cytatro|utils|freerdpkit [--option value ...]. The first word picks a library, whose
-/// public jobs then run once on the options given, printing what comes back; a library's error is
-/// printed and the next job goes on. The words are the ObjectTypeName fields of the ILibraryJobs
-/// classes below, found through TypeExtensions.
+/// Usage: Libraries cytatro|utils|freerdpkit [--option value ...]: the word's library runs its public jobs
+/// once on the options, printing what comes back or the library's error. The words are the
+/// ObjectTypeName fields of the ILibraryJobs classes, found through TypeExtensions.
 /// </summary>
 public static class Program
 {
@@ -63,7 +61,7 @@ public static class Program
         return answer.Task.Wait(TimeSpan.FromSeconds(30)) ? answer.Task.Result : default;
     }
 
-    public static string Rows(DataTable table) => string.Join("; ", table.Rows.Cast<DataRow>().Select(row => string.Join(" | ", row.ItemArray)));
+    public static string Rows(System.Data.DataTable table) => string.Join("; ", table.Rows.Cast<System.Data.DataRow>().Select(row => string.Join(" | ", row.ItemArray)));
 }
 
 public interface ILibraryJobs
@@ -79,7 +77,6 @@ public interface ILibraryJobs
 public sealed class CytaTroJobs : ILibraryJobs
 {
     public static readonly string ObjectTypeName = "cytatro";
-
     public void Run(Dictionary<string, string> options)
     {
         string host = options.GetValueOrDefault("host", "server.example.test");
@@ -112,16 +109,10 @@ public sealed class CytaTroJobs : ILibraryJobs
         Print("DocStore server file name", () => encoded);
         Print("DocStore decoded", () => DocStoreEncodedFilename.FromFilename(encoded) is var decoded ? $"{decoded.DraroTecID} {decoded.DocumentID} {decoded.DocumentName}" : null);
 
-        Print("DMTF date-time", () =>
-        {
-            string dmtf = RoyalManagementDateTimeConverter.ToDmtfDateTime(DateTime.Parse(options.GetValueOrDefault("date", "2026-12-14T10:30:00.25"), CultureInfo.InvariantCulture));
-            return $"{dmtf}, back {RoyalManagementDateTimeConverter.ToDateTime(dmtf):O}";
-        });
-        Print("DMTF interval", () =>
-        {
-            TimeSpan interval = RoyalManagementDateTimeConverter.ToTimeSpan(options.GetValueOrDefault("interval", "00000001020304.500000:000"));
-            return $"{interval}, back {RoyalManagementDateTimeConverter.ToDmtfTimeInterval(interval)}";
-        });
+        Print("DMTF date-time", () => RoyalManagementDateTimeConverter.ToDmtfDateTime(DateTime.Parse(options.GetValueOrDefault("date", "2026-12-14T10:30:00.25"), CultureInfo.InvariantCulture)) is var dmtf
+            ? $"{dmtf}, back {RoyalManagementDateTimeConverter.ToDateTime(dmtf):O}" : null);
+        Print("DMTF interval", () => RoyalManagementDateTimeConverter.ToTimeSpan(options.GetValueOrDefault("interval", "00000001020304.500000:000")) is var interval
+            ? $"{interval}, back {RoyalManagementDateTimeConverter.ToDmtfTimeInterval(interval)}" : null);
 
         List<string> local = [.. NetworkHelper.GetLocalIPv4(NetworkInterfaceType.Loopback), .. NetworkHelper.GetLocalIPv4(NetworkInterfaceType.Ethernet)];
         Print("local addresses", () => string.Join(", ", local));
@@ -132,20 +123,19 @@ public sealed class CytaTroJobs : ILibraryJobs
 
         Print("secure-gateway client", () => SecureGatewayClientSoftwareMapper.Map(options.GetValueOrDefault("software", "Splunk ITSI")));
 
-        if (options.TryGetValue("manifest", out string? manifest))
+        if (!options.TryGetValue("manifest", out string? manifest))
         {
-            UpdateManager manager = new(Version.Parse(options.GetValueOrDefault("current", "1.0.0.0")), manifest, null);
-            UpdateEventArgs? available = WaitFor<UpdateEventArgs>(answer => { manager.UpdateAvailable += (sender, e) => answer(e); manager.UpdateNotAvailable += (sender, e) => answer(null); },
-                () => manager.CheckForUpdate(true, false, 0));
-            Print("update", () => available == null ? $"none ({manager.CurrentOnlineVersionInfo?.LastException?.Message ?? "up to date"})"
-                : $"{RoyalVersionInfo.GetVersionDisplayString(available.VersionInfo)} at {available.VersionInfo.DownloadUrlMsi}");
-            if (available != null)
-            {
-                UpdateEventArgs? downloaded = WaitFor<UpdateEventArgs>(answer => { manager.UpdateDownloadCompleted += (sender, e) => answer(e); manager.UpdateDownloadFinished += (sender, e) => answer(e); },
-                    () => manager.StartUpdateDownload(available.VersionInfo));
-                Print("installer", () => downloaded?.VersionInfo.LastException?.Message ?? $"{manager.DownloadFileLocation}, {new FileInfo(manager.DownloadFileLocation).Length} bytes");
-            }
+            return;
         }
+
+        UpdateManager manager = new(Version.Parse(options.GetValueOrDefault("current", "1.0.0.0")), manifest, null);
+        UpdateEventArgs? available = WaitFor<UpdateEventArgs>(answer => { manager.UpdateAvailable += (sender, e) => answer(e); manager.UpdateNotAvailable += (sender, e) => answer(null); },
+            () => manager.CheckForUpdate(true, false, 0));
+        Print("update", () => available == null ? $"none ({manager.CurrentOnlineVersionInfo?.LastException?.Message ?? "up to date"})"
+            : $"{RoyalVersionInfo.GetVersionDisplayString(available.VersionInfo)} at {available.VersionInfo.DownloadUrlMsi}");
+        UpdateEventArgs? downloaded = available == null ? null : WaitFor<UpdateEventArgs>(answer => { manager.UpdateDownloadCompleted += (sender, e) => answer(e); manager.UpdateDownloadFinished += (sender, e) => answer(e); },
+            () => manager.StartUpdateDownload(available.VersionInfo));
+        Print("installer", () => downloaded == null ? "none" : downloaded.VersionInfo.LastException?.Message ?? $"{manager.DownloadFileLocation}, {new FileInfo(manager.DownloadFileLocation).Length} bytes");
     }
 }
 
@@ -153,13 +143,12 @@ public sealed class CytaTroJobs : ILibraryJobs
 public sealed class UtilsJobs : ILibraryJobs
 {
     public static readonly string ObjectTypeName = "utils";
-
     public void Run(Dictionary<string, string> options)
     {
         Print("version display", () => VersionDisplayConverter.Convert(Version.Parse(options.GetValueOrDefault("version", "9.1.1003"))));
 
         string text = options.GetValueOrDefault("text", "warning: backup of 10.0.0.5 failed");
-        foreach (CytaTro.Utils.TextHighlighting.Rule rule in RulesetManager.Instance.Rulesets.SelectMany(ruleset => ruleset.Rules))
+        foreach (Rule rule in RulesetManager.Instance.Rulesets.SelectMany(ruleset => ruleset.Rules))
         {
             foreach (Match match in Regex.Matches(text, rule.RegularExpression))
             {
@@ -171,11 +160,10 @@ public sealed class UtilsJobs : ILibraryJobs
     }
 }
 
-/// <summary>Options: --host NAME, --user NAME, --error CODE (decimal, or hexadecimal after 0x).</summary>
+/// <summary>Options: --host NAME, --user NAME, --error CODE (hexadecimal).</summary>
 public sealed class FreeRDPKitJobs : ILibraryJobs
 {
     public static readonly string ObjectTypeName = "freerdpkit";
-
     public void Run(Dictionary<string, string> options)
     {
         Print("engine", () => $"version {FRDPInfo.Version}, build config {FRDPInfo.BuildConfig}, debug {FRDPInfo.IsDebug}");
@@ -184,11 +172,7 @@ public sealed class FreeRDPKitJobs : ILibraryJobs
             using FRDPOptions connectOptions = new(new FreeRDPKitConnectOptions { Hostname = options.GetValueOrDefault("host", "desktop.example.test"), Username = options.GetValueOrDefault("user", "admin") });
             return connectOptions.JsonString;
         });
-        Print("error", () =>
-        {
-            string code = options.GetValueOrDefault("error", "0x00020009");
-            FRDPError error = new(code.StartsWith("0x") ? uint.Parse(code[2..], NumberStyles.HexNumber) : uint.Parse(code));
-            return $"{error.Category} {error.Name}: {error.Message} (authentication {error.IsAuthenticationError}, cancelled {error.IsCancelledError})";
-        });
+        Print("error", () => new FRDPError(uint.Parse(options.GetValueOrDefault("error", "00020009"), NumberStyles.HexNumber)) is var error
+            ? $"{error.Category} {error.Name}: {error.Message} (authentication {error.IsAuthenticationError}, cancelled {error.IsCancelledError})" : null);
     }
 }
