@@ -12,12 +12,12 @@ internal class ProxmoxConnectionCommand : RalteBexModuleCommandBase
     public override string Name => "Proxmox.Connection";
     protected string serviceUrlScheme = "https";
     protected int apiPort = 8006;
-    protected bool ignoreCertificateErrors = true;
+    protected bool ignoreCertificateErrors = false;
     public ProxmoxConnectionCommand()
     {
         Parameters.Add(new("ServiceUrlScheme", "", false, "https", true));
         Parameters.Add(new("ApiPort", "", false, "8006", true));
-        Parameters.Add(new("IgnoreCertificateErrors", "", false, "True", true));
+        Parameters.Add(new("IgnoreCertificateErrors", "", false, "False", true));
     }
     public override void HandleRequest(DraroTecRequest request, ResponseBuilder response)
     {

@@ -2,7 +2,8 @@
 // (004_DraroTec) can be run and tested here. It serves http://127.0.0.1:<port> (the port comes from
 // the command line; 0 picks a free one, and the first line printed names the address) and answers
 // the calls the module's client makes, from the data set data.json beside it (or a path given as the
-// second argument): ticket login against the data set's users and API tokens, cluster status,
+// second argument; a third argument "https" serves HTTPS with a self-signed certificate, as Proxmox VE
+// does): ticket login against the data set's users and API tokens, cluster status,
 // resources and options, guest configuration and RRD samples, VNC proxy tickets, power actions that
 // run as tasks and change the guest's state when they finish, notes (the config description) and
 // task status. Errors come back as Proxmox VE sends them: the HTTP status, the message as reason
@@ -19,15 +20,24 @@ using Microsoft.AspNetCore.Http.Features;
 
 if (args.Length < 1 || !int.TryParse(args[0], out int port) || port < 0 || port > 65535)
 {
-	Console.Error.WriteLine("usage: ProxmoxServer <port> [data.json]");
+	Console.Error.WriteLine("usage: ProxmoxServer <port> [data.json [https]]");
 	return 2;
 }
 string dataPath = args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "data.json");
 var cluster = new Cluster(JsonNode.Parse(File.ReadAllText(dataPath))!.AsObject());
 
+bool https = args.Length > 2 && args[2] == "https";
 var builder = WebApplication.CreateSlimBuilder();
 builder.Logging.ClearProviders();
-builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+if (https)
+{
+	using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+	var certificate = new CertificateRequest("CN=127.0.0.1, OU=PVE Cluster Node", key, HashAlgorithmName.SHA256)
+		.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(2));
+	builder.WebHost.UseKestrelHttpsConfiguration();
+	builder.WebHost.ConfigureKestrel(kestrel => kestrel.ConfigureHttpsDefaults(tls => tls.ServerCertificate = certificate));
+}
+builder.WebHost.UseUrls($"{(https ? "https" : "http")}://127.0.0.1:{port}");
 var app = builder.Build();
 app.Run(cluster.HandleAsync);
 await app.StartAsync();

@@ -50,7 +50,7 @@ namespace Proxmox.Tests
 
 		private readonly string _dataFile = Path.GetTempFileName();
 
-		public ProxmoxCluster(EndpointProcess endpoint, int taskMilliseconds = 1000)
+		public ProxmoxCluster(EndpointProcess endpoint, int taskMilliseconds = 1000, bool https = false)
 		{
 			_endpoint = endpoint;
 			string server = ProxmoxEndpoint.Metadata("ProxmoxServer");
@@ -66,6 +66,10 @@ namespace Proxmox.Tests
 			start.ArgumentList.Add(server);
 			start.ArgumentList.Add("0");
 			start.ArgumentList.Add(_dataFile);
+			if (https)
+			{
+				start.ArgumentList.Add("https");
+			}
 			_process = Process.Start(start);
 			var line = _process.StandardOutput.ReadLineAsync();
 			if (!line.Wait(TimeSpan.FromSeconds(60)) || line.Result == null)
@@ -73,7 +77,7 @@ namespace Proxmox.Tests
 				Dispose();
 				throw new TimeoutException("The Proxmox stand-in did not start.");
 			}
-			Url = line.Result.Substring(line.Result.IndexOf("http://", StringComparison.Ordinal));
+			Url = line.Result.Substring(line.Result.IndexOf("http", StringComparison.Ordinal));
 			Port = new Uri(Url).Port;
 		}
 

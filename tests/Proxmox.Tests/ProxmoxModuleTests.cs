@@ -39,7 +39,7 @@ namespace Proxmox.Tests
 		}
 
 		[Fact]
-		public void Connection_TokenOrPassword_AndHttpsByDefault()
+		public void Connection_TokenOrPassword_AndHttpsWithTheCertificateCheckedByDefault()
 		{
 			using var cluster = StartCluster();
 
@@ -53,6 +53,11 @@ namespace Proxmox.Tests
 			// which the plain-HTTP stand-in cannot answer.
 			var https = Failure(cluster.Post("proxmoxclusterinfo", ("ServiceUrlScheme", null)));
 			Assert.Contains("SSL", https);
+
+			// Over HTTPS the server certificate is checked unless IgnoreCertificateErrors says True.
+			using var secure = new ProxmoxCluster(_fixture.Endpoint, https: true);
+			Assert.Contains("SSL", Failure(secure.Post("proxmoxclusterinfo", ("ServiceUrlScheme", null))));
+			Assert.Single(Rows(secure.Post("proxmoxclusterinfo", ("ServiceUrlScheme", null), ("IgnoreCertificateErrors", "True"))).Rows);
 		}
 
 		[Fact]
