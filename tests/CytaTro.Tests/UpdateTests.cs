@@ -54,6 +54,7 @@ namespace CytaTro.Tests
 		{
 			_listener.Close();
 			File.Delete(Path.Combine(Path.GetTempPath(), _installerName));
+			File.Delete(Path.Combine(Path.GetTempPath(), "missing_tmp" + _installerName));
 		}
 
 		private static T WaitFor<T>(Action<Action<T>> subscribe, Action start)
@@ -79,6 +80,13 @@ namespace CytaTro.Tests
 			Assert.Null(downloaded.VersionInfo.LastException);
 			Assert.Equal(Path.Combine(Path.GetTempPath(), _installerName), manager.DownloadFileLocation);
 			Assert.Equal(_installer, File.ReadAllBytes(manager.DownloadFileLocation));
+
+			// An installer the server does not have is a failed download, not an update.
+			var missing = new RoyalVersionInfo { DownloadUrlMsi = _baseUrl + "missing" + _installerName };
+			var failed = WaitFor<UpdateEventArgs>(handler => { manager.UpdateDownloadCompleted += (s, e) => handler(e); manager.UpdateDownloadFinished += (s, e) => handler(e); },
+				() => manager.StartUpdateDownload(missing));
+			Assert.Contains("404", Assert.IsType<WebException>(failed.VersionInfo.LastException).Message);
+			Assert.Equal(string.Empty, manager.DownloadFileLocation);
 		}
 
 		[Fact]

@@ -112,7 +112,7 @@ namespace CytaTro.UpdateHandling
             if (fireUpdateAnswerEvent)
             {
                 Task.Factory.ContinueWhenAll(tasks.ToArray(), task
-                    => OnUpdateAnswer(_currentVersion, includeBetaVersion, isManualCheck));
+                    => OnUpdateAnswer(_currentVersion, includeBetaVersion || _includeBetaVersion, isManualCheck));
             }
         }
 
@@ -312,9 +312,10 @@ namespace CytaTro.UpdateHandling
                 _webClient.DownloadProgressChanged -= DownloadProgressChanged;
             }
             if (DownloadVersionInfo == null) return;
-            if (e.Cancelled)
+            // A cancelled or failed download ends here; a failure keeps its error.
+            if (e.Cancelled || e.Error != null)
             {
-                DownloadVersionInfo.LastException = null;
+                DownloadVersionInfo.LastException = e.Cancelled ? null : e.Error;
                 DownloadFileLocation = string.Empty;
                 if (UpdateDownloadFinished != null)
                     UpdateDownloadFinished(this, new UpdateEventArgs { VersionInfo = DownloadVersionInfo });
