@@ -44,6 +44,12 @@ namespace CytaTro.Tests
 		public void Clone_CopiesWithANewIdAndSanitizeHidesSecretsOnlyInTheCopy()
 		{
 			var original = NewRequest();
+			original.FailoverHosts = "a;b";
+			original.FailoverHostIndex = 1;
+			original.ForceDestinationHost = "b";
+			original.EndpointAction = "custom";
+			original.EndpointVerb = "get";
+			original.ClientTimeoutInMs = 5000;
 
 			var plain = DraroTecRequest.Clone(original);
 			var sanitized = DraroTecRequest.Clone(original, sanitize: true);
@@ -51,6 +57,7 @@ namespace CytaTro.Tests
 			Assert.NotEqual(original.RequestID, plain.RequestID);
 			Assert.Equal("gateway-secret", plain.GatewayPassword);
 			Assert.Equal("token-secret", plain.RequestArguments["Token"]);
+			Assert.Equal(("a;b", 1, "b", "custom", "get", 5000), (plain.FailoverHosts, plain.FailoverHostIndex, plain.ForceDestinationHost, plain.EndpointAction, plain.EndpointVerb, plain.ClientTimeoutInMs));
 
 			Assert.Equal(DraroTecRequest.HiddenText, sanitized.GatewayPassword);
 			Assert.Equal(DraroTecRequest.HiddenText, sanitized.DestinationPassword);

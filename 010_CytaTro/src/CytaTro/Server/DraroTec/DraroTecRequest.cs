@@ -115,7 +115,12 @@ namespace CytaTro.Server.DraroTec
 				RequestUsername = original.RequestUsername,
 				ClientIP = original.ClientIP,
 				ContractVersion = original.ContractVersion,
-                FailoverHostIndex = original.FailoverHostIndex
+                FailoverHosts = original.FailoverHosts,
+                FailoverHostIndex = original.FailoverHostIndex,
+                ForceDestinationHost = original.ForceDestinationHost,
+                EndpointAction = original.EndpointAction,
+                EndpointVerb = original.EndpointVerb,
+                ClientTimeoutInMs = original.ClientTimeoutInMs
 			};
 
 			// Overwriting runs after copying so the clone's password fields end up replaced by the
