@@ -96,8 +96,14 @@ namespace CytaTro.Tests
 		}
 
 		[Fact]
-		public void ToSystemDataTable_RejectsRowsThatDoNotFitTheColumns()
+		public void ToSystemDataTable_ReadsSchemaTypedDurations_AndRejectsRowsThatDoNotFitTheColumns()
 		{
+			// A duration typed in a namespace this reader does not know arrives as its XML nodes.
+			var xml = SharedUtils.Serialize(Set(Table("Result", new[] { "Uptime:System.TimeSpan" }, new object[] { TimeSpan.FromMinutes(5) })))
+				.Replace("http://microsoft.com/wsdl/types/", "http://example.test/types/");
+			var durations = SharedUtils.GetResultTable(SharedUtils.Deserialize<RUDataSet>(xml)).ToSystemDataTable();
+			Assert.Equal(TimeSpan.FromMinutes(5), durations.Rows[0][0]);
+
 			var table = Table("Result", new[] { "Name:System.String", "Count:System.Int32" }, new object[] { "only one" });
 
 			Assert.Throws<ApplicationException>(() => table.ToSystemDataTable());

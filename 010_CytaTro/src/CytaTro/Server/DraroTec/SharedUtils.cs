@@ -114,7 +114,7 @@ namespace CytaTro.Server.DraroTec
                     // known type.
                     if (item is XmlNode[] xxx)
                     {
-                        if (xxx != null && xxx.Length == 3 && xxx[1] is XmlAttribute && xxx[2] != null && string.Equals(xxx[1].LocalName, "type") && xxx[1].Value == "http://www.w3.org/2001/XMLSchema-instance")
+                        if (xxx != null && xxx.Length == 3 && xxx[1] is XmlAttribute && xxx[2] != null && string.Equals(xxx[1].LocalName, "type") && xxx[1].NamespaceURI == "http://www.w3.org/2001/XMLSchema-instance")
                         {
                             var t = XmlConvert.ToTimeSpan(xxx[2].Value);
                             rowItems[index] = t;
