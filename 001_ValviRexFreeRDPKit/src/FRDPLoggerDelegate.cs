@@ -60,17 +60,15 @@ public sealed class FRDPLoggerDelegate : IDisposable
 
         _isDisposed = true;
 
-        // The context is disposed first, so callbacks arriving during destroy find no target and
-        // return.
-        _context.Dispose();
-
-        if (Instance == null)
+        // The native delegate is destroyed before the context, so no callback can read the
+        // context's handle after it is freed.
+        if (Instance != null)
         {
-            return;
+            frdp_logger_delegate_destroy(Instance);
+            Instance = null;
         }
 
-        frdp_logger_delegate_destroy(Instance);
-        Instance = null;
+        _context.Dispose();
     }
 
     static unsafe bool TryGetLoggerAndDelegate(void* context, [NotNullWhen(returnValue: true)] out FRDPLogger? logger, [NotNullWhen(returnValue: true)] out FRDPLoggerDelegate? loggerDelegate)

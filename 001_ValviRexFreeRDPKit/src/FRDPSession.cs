@@ -339,7 +339,6 @@ public sealed partial class FRDPSession : IDisposable
         // The context is fetched before _isDisposed is set, because the Context getter throws once
         // that flag is set.
         var context = Context;
-        context?.Dispose();
 
         _isDisposed = true;
 
@@ -348,6 +347,10 @@ public sealed partial class FRDPSession : IDisposable
             frdp_session_destroy(Instance);
             Instance = null;
         }
+
+        // Freed after the native session, so no callback made while it is destroyed reads a freed
+        // context handle.
+        context?.Dispose();
 
         if (_pixelDataAllocator != null)
         {
