@@ -33,8 +33,8 @@ internal sealed class Session : IDisposable
 
     /// <summary>
     /// Must run before Connect; until then every input and display call is a no-op because _session
-    /// is null. Each call resets the per-connection flags. It replaces the session without
-    /// disposing the earlier one.
+    /// is null. Each call resets the per-connection flags. It replaces the session and disposes
+    /// the earlier one, detached from its delegate first.
     /// </summary>
     public void PrepareConnection(Shared.ConnectRequest request)
     {
@@ -78,8 +78,12 @@ internal sealed class Session : IDisposable
         // that has no callbacks.
         session.Delegate = sessionDelegate;
 
-        _session = session;
-        _sessionDelegate = sessionDelegate;
+        var previousSession = Interlocked.Exchange(ref _session, session);
+        var previousDelegate = Interlocked.Exchange(ref _sessionDelegate, sessionDelegate);
+        if (previousSession is not null)
+            previousSession.Delegate = null;
+        previousDelegate?.Dispose();
+        previousSession?.Dispose();
     }
 
     public Task PublishInitialSessionStateAsync(CancellationToken cancellationToken)
@@ -535,14 +539,15 @@ internal sealed class Session : IDisposable
 
     private void HandleRegionUpdated(ValviRex.FreeRDPKit.FRDPSession session, double x, double y, double width, double height)
     {
-        // Rounds outward so fractional regions are fully covered, and clamps negatives to 0. For
-        // example x=2.7, width=3.2 gives X=2, Width=4. Values beyond int throw.
+        // Rounds outward so fractional regions are fully covered, and clamps negatives to 0: the
+        // size runs to the rounded-up far edge. For example x=2.5, width=3 gives X=2, Width=4.
+        // Values beyond int throw.
         PublishEvent(Shared.WorkerMessageType.FramebufferRegionUpdated, new Shared.FramebufferRegion
         {
             X = checked((int)Math.Max(0, Math.Floor(x))),
             Y = checked((int)Math.Max(0, Math.Floor(y))),
-            Width = checked((int)Math.Max(0, Math.Ceiling(width))),
-            Height = checked((int)Math.Max(0, Math.Ceiling(height)))
+            Width = checked((int)Math.Max(0, Math.Ceiling(x + width) - Math.Max(0, Math.Floor(x)))),
+            Height = checked((int)Math.Max(0, Math.Ceiling(y + height) - Math.Max(0, Math.Floor(y))))
         });
     }
 
