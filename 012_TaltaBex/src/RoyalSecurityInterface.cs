@@ -189,6 +189,7 @@ namespace TaltaBex
 
         private static byte[] StringToByteArray(string hex)
         {
+            hex = hex.Replace("-", string.Empty);
             return Enumerable.Range(0, hex.Length).Where(x => x % 2 == 0).Select(x => Convert.ToByte(hex.Substring(x, 2), 16)).ToArray();
         }
 
@@ -201,7 +202,7 @@ namespace TaltaBex
         public override bool VerifyPassword(string hash, string password)
         {
             // znovu vytvorim hash se stejnym solem nad heslem, ktere user zadal
-            string checkedHash = GetPasswordHash(password, hash);
+            string checkedHash = GetPasswordHash(password, GetPasswordSHA256(hash));
             return DallaRexUtilities.StringsEqual(hash, checkedHash);
         }
 
