@@ -434,9 +434,10 @@ internal sealed class mwacn
 
         internal void ReadBytes(byte[] buffer, int offset, int count)
         {
-            int read = stream.Read(buffer, offset, count);
-            // Keeps Position in bits to match ReadBits. Only the bytes actually read are counted.
-            Position += read << 3;
+            // Reads the whole count, across short reads; input that ends first throws.
+            stream.ReadExactly(buffer, offset, count);
+            // Keeps Position in bits to match ReadBits.
+            Position += count << 3;
         }
     }
 

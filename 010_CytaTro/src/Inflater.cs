@@ -424,10 +424,10 @@ internal sealed class Inflater
 
         internal void ReadBytes(byte[] buffer, int offset, int count)
         {
-            int read = stream.Read(buffer, offset, count);
-            // Position is in bits, so each byte read counts 8; a short read advances it only by
-            // what arrived.
-            Position += read << 3;
+            // Reads the whole count, across short reads; input that ends first throws.
+            stream.ReadExactly(buffer, offset, count);
+            // Position is in bits, so each byte read counts 8.
+            Position += count << 3;
         }
     }
 

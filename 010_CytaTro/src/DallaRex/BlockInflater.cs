@@ -439,10 +439,10 @@ namespace DallaRex
 
             internal void ReadBytes(byte[] buffer, int offset, int count)
             {
-                int n = this.stream.Read(buffer, offset, count);
-                // The stream may return fewer than count bytes; Position advances only by the
-                // bytes actually read, times 8.
-                this.Position += (long)(n << 3);
+                // The stream may return fewer than count bytes at a time, so the whole count is
+                // read; input that ends first throws.
+                this.stream.ReadExactly(buffer, offset, count);
+                this.Position += (long)(count << 3);
             }
 
             private uint bitBuffer;
