@@ -113,7 +113,9 @@ internal sealed partial class StreamHandlerWin32 : StreamHandler
         {
             Guid uuid = Guid.NewGuid();
             string dirName = uuid.ToString("D");
-            NativeHelpers.AppendAclToDirectory(ownerToken, dirName, owner.Equals(sid));
+            // The session folder is created first, so its ACL goes on the folder itself.
+            string dirPath = Directory.CreateDirectory(Path.Combine(GetWin32RootDirs(), ownerSidStr, dirName)).FullName;
+            NativeHelpers.AppendAclToDirectory(ownerToken, dirPath, owner.Equals(sid));
 
             return Path.Combine(ownerSidStr, dirName);
         }
