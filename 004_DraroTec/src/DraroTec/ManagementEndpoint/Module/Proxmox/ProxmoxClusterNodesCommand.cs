@@ -38,11 +38,10 @@ internal class ProxmoxClusterNodesCommand : soexj
         {
             proxmoxClient = ProxmoxClientFactory.Create(dihkw, dihkx, request, dihky);
             List<ProxmoxClusterStatusItem> list = proxmoxClient.GetClusterStatusAsync().GetAwaiter().GetResult();
-            // A null list returns without calling SendComplete, unlike an empty list, which
-            // completes with zero rows. The finally block still disposes the client.
+            // A null list completes with zero rows, as an empty list does.
             if (list == null)
             {
-                return;
+                list = new List<ProxmoxClusterStatusItem>();
             }
             foreach (ProxmoxClusterStatusItem item in list)
             {

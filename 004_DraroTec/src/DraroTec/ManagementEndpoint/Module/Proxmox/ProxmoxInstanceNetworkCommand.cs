@@ -122,7 +122,8 @@ internal partial class ProxmoxInstanceNetworkCommand : soexj
 
                     // The agent map is keyed case-insensitively by the normalised hardware
                     // address, so the configured MAC is normalised the same way before lookup.
-                    if (agentIpMap != null && !string.IsNullOrEmpty(nic.Mac) && agentIpMap.TryGetValue(NormalizeNicIdentity(nic.Mac), out List<string>? agentIps))
+                    List<string>? agentIps = null;
+                    if (agentIpMap != null && !string.IsNullOrEmpty(nic.Mac) && agentIpMap.TryGetValue(NormalizeNicIdentity(nic.Mac), out agentIps))
                     {
                         foreach (string agentIp in agentIps)
                         {
@@ -135,14 +136,14 @@ internal partial class ProxmoxInstanceNetworkCommand : soexj
 
                     string status;
                     // The status reflects where the addresses came from. With none, or with
-                    // configured addresses only, it is the same value. Both sources together give
-                    // a third value. Agent addresses only give the same value as the agent-only
-                    // rows above.
+                    // configured addresses only, it is the same value. Both sources together (the
+                    // agent reporting addresses for this card) give a third value. Agent addresses
+                    // only give the same value as the agent-only rows above.
                     if (mergedIps.Count == 0)
                     {
                         status = soeyk.tkkor(5884);
                     }
-                    else if (!string.IsNullOrEmpty(nic.Ip) && agentIpMap != null)
+                    else if (!string.IsNullOrEmpty(nic.Ip) && agentIps?.Count > 0)
                     {
                         status = soeyk.tkkor(4199);
                     }
