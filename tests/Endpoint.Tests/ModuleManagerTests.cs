@@ -19,6 +19,7 @@ namespace Endpoint.Tests
 			var emptyFolder = TestModules.NewFolder();
 			manager.Create(emptyFolder, null);
 			Assert.True(manager.IsModuleRegistered("Added.BeforeInit"));
+			Assert.True(manager.IsModuleRegistered("Held.BeforeInit"));
 
 			var logger = NullLogger.Instance;
 			manager.RegisterModule(Path.Combine(folder, "Endpoint.TestModule.dll"), logger);
@@ -32,6 +33,15 @@ namespace Endpoint.Tests
 
 			Directory.Delete(folder, true);
 			Directory.Delete(emptyFolder, true);
+
+			// Without a module path the modules given before stay resolvable beside ModuleInfo.
+			var pathless = TestModules.NewManager();
+			pathless.RegisterModule(new HeldModule("Held.BeforeInit"));
+			pathless.AddModule(new HeldModule("Added.BeforeInit"));
+			pathless.CreateWithoutRequiringModulePath();
+			Assert.True(pathless.IsModuleRegistered("Held.BeforeInit"));
+			Assert.True(pathless.IsModuleRegistered("Added.BeforeInit"));
+			Assert.Equal("Held.BeforeInit", Assert.Single(Assert.IsType<ModuleInfo>(pathless.Resolve(TestModules.ModuleInfoId)).Modules).ModuleID);
 		}
 
 		[Fact]

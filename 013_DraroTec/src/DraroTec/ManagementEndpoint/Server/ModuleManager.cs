@@ -169,8 +169,9 @@ namespace DraroTec.ManagementEndpoint.Server
                 finalModules.Add(instance);
             }
 
-            // Modules added before initialisation are appended after the scanned ones, which
-            // Resolve prefers on duplicate IDs.
+            // Modules registered or added before initialisation are appended after the scanned
+            // ones, which Resolve prefers on duplicate IDs.
+            finalModules.AddRange(_registeredModules);
             foreach (var module in _additionalModules)
             {
                 finalModules.Add(module);
@@ -196,7 +197,9 @@ namespace DraroTec.ManagementEndpoint.Server
                 }
             }
 
-            // Modules added before initialisation join the loaded ones, as in InitModulesNew.
+            // Modules registered or added before initialisation join the loaded ones, as in
+            // InitModulesNew.
+            modules.AddRange(_registeredModules);
             modules.AddRange(_additionalModules);
 
             // ModuleInfo receives the loaded list before it is added itself, so it is not in its
@@ -218,12 +221,13 @@ namespace DraroTec.ManagementEndpoint.Server
                     return;
                 }
 
-                // Replaces the published set, so modules registered before this call remain only
-                // inside ModuleInfo; modules added by AddModule are published beside it.
+                // Replaces the published set: ModuleInfo holds the modules registered before this
+                // call, and they and the modules added by AddModule are published beside it.
                 var modules = new List<IRoyalManagementEndpointModule>
                 {
                     new ModuleInfo(_registeredModules)
                 };
+                modules.AddRange(_registeredModules);
                 modules.AddRange(_additionalModules);
 
                 //adds the endpoint modules.
