@@ -70,13 +70,20 @@ internal sealed class Session : IDisposable
             Delegate = _delegate,
         };
 
-        _settings = settings;
-        _connection = connection;
+        var previousSettings = Interlocked.Exchange(ref _settings, settings);
+        var previousConnection = Interlocked.Exchange(ref _connection, connection);
         // With redirection off the bridge is null, so HandleClipboardRequested returns null and
         // the local clipboard is never shared.
-        _clipboardBridge = options.IsClipboardRedirectionEnabled
+        var previousClipboardBridge = Interlocked.Exchange(ref _clipboardBridge, options.IsClipboardRedirectionEnabled
             ? new ClipboardBridge(_requestBroker, LifetimeToken)
-            : null;
+            : null);
+        // An earlier connection is released as Dispose releases it, detached from the shared
+        // delegate first so it raises no more callbacks.
+        if (previousConnection is not null)
+            previousConnection.Delegate = null;
+        previousClipboardBridge?.Dispose();
+        previousConnection?.Dispose();
+        previousSettings?.Dispose();
         // Reset because the flag is only set again once the new connection raises an
         // authentication request.
         _isAppleRemoteDesktopSession = false;
@@ -153,8 +160,9 @@ internal sealed class Session : IDisposable
     {
         // Cycling is requested only when the connection reports it can, so the call is skipped
         // rather than failing.
-        if (_connection is not null && _connection.CanCycleScreens)
-            _connection.CycleScreens();
+        var connection = _connection;
+        if (connection is not null && connection.CanCycleScreens)
+            connection.CycleScreens();
     }
 
     public bool SetDynamicResolutionEnabled(bool enabled)
