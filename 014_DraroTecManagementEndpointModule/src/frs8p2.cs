@@ -50,21 +50,28 @@ internal class ModuleCommand_RestartService : DraroTec.ManagementEndpoint.Module
         {
             argumentEnumerator.Dispose();
         }
-        // The self-restart guard runs only when this test on the target is true; it matches the
-        // whole argument value, so a list holding the name with other names is not caught.
+        // The self-restart guard runs only when this test on the target is true; it checks each
+        // ';'-separated name, so the endpoint's own service is caught within a list too.
         if (nreqnm.nreqky(nreqmn.nreqky(request)))
         {
-            if (nreqlj.nreqky(serviceNames, cvevl.oemku(5298)) || nreqlj.nreqky(serviceNames, cvevl.oemku(6672)))
+            foreach (string serviceName in (serviceNames ?? "").Split(';'))
             {
-                throw nreqlp.nreqky(cvevl.oemku(8037));
+                if (nreqlj.nreqky(serviceName, cvevl.oemku(5298)) || nreqlj.nreqky(serviceName, cvevl.oemku(6672)))
+                {
+                    throw nreqlp.nreqky(cvevl.oemku(8037));
+                }
             }
         }
         stopError = "";
-        // Stop runs only if this check passes; otherwise only the start is attempted. The 3000 ms
-        // pause after the stop gives the service time to go down before the start.
-        if (nreqnn.nreqky(request, serviceNames ?? "", CommandProvider))
+        // Only the listed services that are running are stopped; with none, only the start is
+        // attempted. The 3000 ms pause after the stop gives the services time to go down before
+        // the start, which acts on the whole list again.
+        string runningNames = string.Join(";", System.Linq.Enumerable.Where((serviceNames ?? "").Split(';'), serviceName => nreqnn.nreqky(request, serviceName, CommandProvider)));
+        if (runningNames.Length > 0)
         {
+            nreqoi.nreqky(nreqle.nreqky(request), ServiceNameArgument, runningNames);
             object stopResult = nreqlm.nreqky(request, nreqkz.nreqky(this), cvevl.oemku(7983), CommandProvider, response);
+            nreqoi.nreqky(nreqle.nreqky(request), ServiceNameArgument, serviceNames);
             string stopText;
             if (stopResult == null)
             {
@@ -376,69 +383,73 @@ internal class ServiceCommandExecutor
                 uint returnCode = (uint)nreqoe.nreqky(outParams, cvevl.oemku(6814));
                 if (returnCode != 0u)
                 {
-                    // Code 3 leads into dependent handling only for the two actions tested below;
-                    // for any other action it is neither thrown nor recorded, so that service
-                    // counts as succeeded.
-                    if (returnCode == 3u)
+                    // Code 3 (the service has running dependents) on the two actions tested here
+                    // stops the dependents and retries once; any other failure, and code 3 on the
+                    // retry, is recorded below.
+                    if (returnCode == 3u && !isRetry && (nreqlj.nreqky(action, cvevl.oemku(6639)) || nreqlj.nreqky(action, cvevl.oemku(6601))))
                     {
-                        if (nreqlj.nreqky(action, cvevl.oemku(6639)) || nreqlj.nreqky(action, cvevl.oemku(6601)))
+                        // Stays true unless some dependent reports an error; an empty
+                        // dependent list leaves it true, so the retry still runs.
+                        bool dependentsHandled = true;
+                        var dependentEnumerator = nreqog.nreqky(nreqof.nreqky(request, serviceName));
+                        try
                         {
-                            // Stays true unless some dependent reports an error; an empty
-                            // dependent list leaves it true, so the retry still runs.
-                            bool dependentsHandled = true;
-                            var dependentEnumerator = nreqog.nreqky(nreqof.nreqky(request, serviceName));
-                            try
+                            while (nreqol.nreqky(ref dependentEnumerator))
                             {
-                                while (nreqol.nreqky(ref dependentEnumerator))
+                                string dependentName = nreqoh.nreqky(ref dependentEnumerator);
+                                // Overwrites the request's service-name argument with this
+                                // dependent before recursing, so the nested call acts on the
+                                // dependent alone. The argument is restored below.
+                                nreqoi.nreqky(nreqle.nreqky(request), cvevl.oemku(6588), dependentName);
+                                var dependentResult = nreqlm.nreqky(request, arguments, action, cvevl.oemku(6323), response);
+                                string dependentText;
+                                if (dependentResult == null)
                                 {
-                                    string dependentName = nreqoh.nreqky(ref dependentEnumerator);
-                                    // Overwrites the request's service-name argument with this
-                                    // dependent before recursing, so the nested call acts on the
-                                    // dependent alone. The argument stays changed after the loop.
-                                    nreqoi.nreqky(nreqle.nreqky(request), cvevl.oemku(6588), dependentName);
-                                    var dependentResult = nreqlm.nreqky(request, arguments, action, cvevl.oemku(6323), response);
-                                    string dependentText;
-                                    if (dependentResult == null)
-                                    {
-                                        dependentText = null;
-                                    }
-                                    else
-                                    {
-                                        dependentText = nreqln.nreqky(dependentResult);
-                                    }
-                                    if (dependentText == null)
-                                    {
-                                        dependentText = "";
-                                    }
-                                    string dependentError = dependentText;
-                                    // Pauses 3000 ms after each dependent so it can settle before
-                                    // the next one or the retry.
-                                    nreqno.nreqky(3000);
-                                    if (!nreqlo.nreqky(dependentError))
-                                    {
-                                        dependentsHandled = false;
-                                        nreqok.nreqky(errors, nreqoj.nreqky(cvevl.oemku(6327), serviceName, cvevl.oemku(8041), dependentError));
-                                        hasErrors = true;
-                                    }
+                                    dependentText = null;
+                                }
+                                else
+                                {
+                                    dependentText = nreqln.nreqky(dependentResult);
+                                }
+                                if (dependentText == null)
+                                {
+                                    dependentText = "";
+                                }
+                                string dependentError = dependentText;
+                                // Pauses 3000 ms after each dependent so it can settle before
+                                // the next one or the retry.
+                                nreqno.nreqky(3000);
+                                if (!nreqlo.nreqky(dependentError))
+                                {
+                                    dependentsHandled = false;
+                                    nreqok.nreqky(errors, nreqoj.nreqky(cvevl.oemku(6327), serviceName, cvevl.oemku(8041), dependentError));
+                                    hasErrors = true;
                                 }
                             }
-                            finally
+                        }
+                        finally
+                        {
+                            dependentEnumerator.Dispose();
+                        }
+                        // Retries only once: the retry passes isRetry = true, so a second code
+                        // 3 is recorded as a failure.
+                        if (dependentsHandled)
+                        {
+                            // Sets the service-name argument to the current service so the
+                            // retry acts on it alone.
+                            nreqoi.nreqky(nreqle.nreqky(request), cvevl.oemku(6588), serviceName);
+                            // The retry's errors join those of the other services, and the loop
+                            // goes on with the next name.
+                            string retryError = nreqln.nreqky(nreqnu.nreqky(request, arguments, action, response, true));
+                            if (!nreqlo.nreqky(retryError))
                             {
-                                dependentEnumerator.Dispose();
-                            }
-                            // Retries only once: the retry passes isRetry = true, so a second code
-                            // 3 falls through without further recursion.
-                            if (dependentsHandled && !isRetry)
-                            {
-                                // Restores the service-name argument to the current service so the
-                                // retry acts on it instead of the last dependent.
-                                nreqoi.nreqky(nreqle.nreqky(request), cvevl.oemku(6588), serviceName);
-                                // The retry's result is returned directly; errors already gathered
-                                // for earlier services are dropped, and services after this one in
-                                // the list are handled only by the retry.
-                                return nreqnu.nreqky(request, arguments, action, response, true);
+                                nreqok.nreqky(errors, retryError);
+                                hasErrors = true;
                             }
                         }
+                        // Restores the whole list, so the caller's next step (the start of a
+                        // restart) acts on it rather than on the last name set here.
+                        nreqoi.nreqky(nreqle.nreqky(request), cvevl.oemku(6588), serviceNames);
                     }
                     else
                     {
@@ -540,59 +551,64 @@ internal class ServiceCommandExecutor
                 // the channel for the method's return value.
                 if (nreqov.nreqky(response) != 0)
                 {
-                    // Same rule as ExecuteWmi: code 3 leads into dependent handling only for the
-                    // two actions tested below, and otherwise passes as success.
-                    if (nreqov.nreqky(response) == 3)
+                    // Same rule as ExecuteWmi: code 3 on the two actions tested here stops the
+                    // dependents and retries once; any other failure, and code 3 on the retry, is
+                    // recorded below.
+                    if (nreqov.nreqky(response) == 3 && !isRetry && (nreqlj.nreqky(action, cvevl.oemku(7195)) || nreqlj.nreqky(action, cvevl.oemku(7190))))
                     {
-                        if (nreqlj.nreqky(action, cvevl.oemku(7195)) || nreqlj.nreqky(action, cvevl.oemku(7190)))
+                        bool dependentsHandled = true;
+                        var dependentEnumerator = nreqog.nreqky(nreqow.nreqky(request, serviceName));
+                        try
                         {
-                            bool dependentsHandled = true;
-                            var dependentEnumerator = nreqog.nreqky(nreqow.nreqky(request, serviceName));
-                            try
+                            while (nreqol.nreqky(ref dependentEnumerator))
                             {
-                                while (nreqol.nreqky(ref dependentEnumerator))
+                                string dependentName = nreqoh.nreqky(ref dependentEnumerator);
+                                nreqoi.nreqky(nreqle.nreqky(request), cvevl.oemku(7170), dependentName);
+                                var dependentResult = nreqlm.nreqky(request, arguments, action, cvevl.oemku(7422), response);
+                                string dependentText;
+                                if (dependentResult == null)
                                 {
-                                    string dependentName = nreqoh.nreqky(ref dependentEnumerator);
-                                    nreqoi.nreqky(nreqle.nreqky(request), cvevl.oemku(7170), dependentName);
-                                    var dependentResult = nreqlm.nreqky(request, arguments, action, cvevl.oemku(7422), response);
-                                    string dependentText;
-                                    if (dependentResult == null)
-                                    {
-                                        dependentText = null;
-                                    }
-                                    else
-                                    {
-                                        dependentText = nreqln.nreqky(dependentResult);
-                                    }
-                                    if (dependentText == null)
-                                    {
-                                        dependentText = "";
-                                    }
-                                    string dependentError = dependentText;
-                                    // Unlike ExecuteWmi, there is no 3000 ms pause between
-                                    // dependents on this path.
-                                    if (!nreqlo.nreqky(dependentError))
-                                    {
-                                        dependentsHandled = false;
-                                        nreqok.nreqky(errors, nreqoj.nreqky(cvevl.oemku(7410), serviceName, cvevl.oemku(7345), dependentError));
-                                        hasErrors = true;
-                                    }
+                                    dependentText = null;
+                                }
+                                else
+                                {
+                                    dependentText = nreqln.nreqky(dependentResult);
+                                }
+                                if (dependentText == null)
+                                {
+                                    dependentText = "";
+                                }
+                                string dependentError = dependentText;
+                                // Unlike ExecuteWmi, there is no 3000 ms pause between
+                                // dependents on this path.
+                                if (!nreqlo.nreqky(dependentError))
+                                {
+                                    dependentsHandled = false;
+                                    nreqok.nreqky(errors, nreqoj.nreqky(cvevl.oemku(7410), serviceName, cvevl.oemku(7345), dependentError));
+                                    hasErrors = true;
                                 }
                             }
-                            finally
+                        }
+                        finally
+                        {
+                            dependentEnumerator.Dispose();
+                        }
+                        // Retries once with isRetry = true so a second code 3 is recorded as a
+                        // failure instead of recursing again.
+                        if (dependentsHandled)
+                        {
+                            nreqoi.nreqky(nreqle.nreqky(request), cvevl.oemku(7170), serviceName);
+                            // The retry's errors join those of the other services, and the loop
+                            // goes on with the next name.
+                            string retryError = nreqln.nreqky(nreqnt.nreqky(request, arguments, action, response, true));
+                            if (!nreqlo.nreqky(retryError))
                             {
-                                dependentEnumerator.Dispose();
-                            }
-                            // Retries once with isRetry = true so a second code 3 cannot recurse
-                            // again.
-                            if (dependentsHandled && !isRetry)
-                            {
-                                nreqoi.nreqky(nreqle.nreqky(request), cvevl.oemku(7170), serviceName);
-                                // Errors gathered before this point and services later in the list
-                                // are handled by the retry result alone.
-                                return nreqnt.nreqky(request, arguments, action, response, true);
+                                nreqok.nreqky(errors, retryError);
+                                hasErrors = true;
                             }
                         }
+                        // Restores the whole list, as on the WMI path.
+                        nreqoi.nreqky(nreqle.nreqky(request), cvevl.oemku(7170), serviceNames);
                     }
                     else
                     {
@@ -682,8 +698,9 @@ internal class ServiceCommandExecutor
         if (!nreqmf.nreqky(nreqme.nreqky()))
             throw nreqmg.nreqky();
         var query = nreqms.nreqky(ServiceQuery, EscapeWql(serviceName));
-        System.Management.ManagementObjectSearcher searcher = nreqmh.nreqky(request, query, cvevl.oemku(877));
-        System.Management.ManagementObjectCollection.ManagementObjectEnumerator enumerator = nreqmj.nreqky(nreqmi.nreqky(searcher));
+        using System.Management.ManagementObjectSearcher searcher = nreqmh.nreqky(request, query, cvevl.oemku(877));
+        using System.Management.ManagementObjectCollection services = nreqmi.nreqky(searcher);
+        System.Management.ManagementObjectCollection.ManagementObjectEnumerator enumerator = nreqmj.nreqky(services);
         try
         {
             // Returns on the first item, so only the first match decides; no match returns false.
@@ -727,8 +744,9 @@ internal class ServiceCommandExecutor
             throw nreqmg.nreqky();
         var list = nreqpa.nreqky();
         var query = nreqlz.nreqky(cvevl.oemku(842), EscapeWql(serviceName), cvevl.oemku(801));
-        System.Management.ManagementObjectSearcher searcher = nreqmh.nreqky(request, query, cvevl.oemku(1002));
-        System.Management.ManagementObjectCollection.ManagementObjectEnumerator enumerator = nreqmj.nreqky(nreqmi.nreqky(searcher));
+        using System.Management.ManagementObjectSearcher searcher = nreqmh.nreqky(request, query, cvevl.oemku(1002));
+        using System.Management.ManagementObjectCollection services = nreqmi.nreqky(searcher);
+        System.Management.ManagementObjectCollection.ManagementObjectEnumerator enumerator = nreqmj.nreqky(services);
         try
         {
             while (nreqmp.nreqky(enumerator))
