@@ -31,9 +31,7 @@ var builder = WebApplication.CreateSlimBuilder();
 builder.Logging.ClearProviders();
 if (https)
 {
-	using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-	var certificate = new CertificateRequest("CN=127.0.0.1, OU=PVE Cluster Node", key, HashAlgorithmName.SHA256)
-		.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(2));
+	var certificate = Cluster.CreateCertificate("CN=127.0.0.1, OU=PVE Cluster Node");
 	builder.WebHost.UseKestrelHttpsConfiguration();
 	builder.WebHost.ConfigureKestrel(kestrel => kestrel.ConfigureHttpsDefaults(tls => tls.ServerCertificate = certificate));
 }
@@ -470,10 +468,16 @@ class Cluster
 
 	static string CreateCertificatePem(string nodeName)
 	{
-		using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-		var request = new CertificateRequest($"CN={nodeName}.lab, OU=PVE Cluster Node", key, HashAlgorithmName.SHA256);
-		using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(2));
+		using var certificate = CreateCertificate($"CN={nodeName}.lab, OU=PVE Cluster Node");
 		return certificate.ExportCertificatePem() + "\n";
+	}
+
+	/// <summary>A self-signed certificate with its private key, as a node's own.</summary>
+	public static X509Certificate2 CreateCertificate(string subject)
+	{
+		using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+		return new CertificateRequest(subject, key, HashAlgorithmName.SHA256)
+			.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(2));
 	}
 
 	ApiReply ChangeStatus(Guest guest, string action, string user)
