@@ -1,5 +1,5 @@
 // Stand-in for a Proxmox VE cluster's REST API (/api2/json), so that the Proxmox module
-// (004_DraroTec) can be run and tested here. It serves http://127.0.0.1:<port> (the port comes from
+// (DraroTec.ManagementEndpoint.Module.Proxmox) can be run and tested here. It serves http://127.0.0.1:<port> (the port comes from
 // the command line; 0 picks a free one, and the first line printed names the address) and answers
 // the calls the module's client makes, from the data set data.json beside it (or a path given as the
 // second argument; a third argument "https" serves HTTPS with a self-signed certificate, as Proxmox VE
