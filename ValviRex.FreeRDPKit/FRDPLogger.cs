@@ -30,8 +30,7 @@ public sealed class FRDPLogger
     {
         get
         {
-            var logSeverityValue = frdp_logger_log_level_get(_instance);
-            return (FRDPLogSeverity)logSeverityValue;
+            return (FRDPLogSeverity)frdp_logger_log_level_get(_instance);
         }
         set
         {
