@@ -34,7 +34,7 @@ public sealed partial class FRDPSession : IDisposable
         _pixelDataAllocator = frdp_pixel_data_allocator_create(_AllocatePixelDataHandler, _DestroyPixelDataHandler);
         // The entry is added before the session is created, in case the session allocates pixel
         // buffers while it is being created.
-        bool added = PixelDataAllocators.TryAdd((nuint)_pixelDataAllocator, pixelDataAllocator);
+        PixelDataAllocators.TryAdd((nuint)_pixelDataAllocator, pixelDataAllocator);
 
         Instance = frdp_session_create_with_pixel_data_allocator(options.Instance, new FRDPContext().Instance, _pixelDataAllocator);
         Context!.Session = this;
@@ -356,7 +356,7 @@ public sealed partial class FRDPSession : IDisposable
         {
             // The allocator is unregistered and destroyed only after the session that uses it, so
             // the pixel data the session frees while it is destroyed reaches the managed allocator.
-            bool removed = PixelDataAllocators.TryRemove((nuint)_pixelDataAllocator, out _);
+            PixelDataAllocators.TryRemove((nuint)_pixelDataAllocator, out _);
 
             frdp_pixel_data_allocator_destroy(_pixelDataAllocator);
             _pixelDataAllocator = null;
