@@ -1,9 +1,9 @@
 using System;
 using Newtonsoft.Json;
-using CytaTro.Utils.MimeRo;
-using CytaTro.Utils.MimeRo.External;
+using CytaTro.Utils.ColorPalettes;
+using CytaTro.Utils.ColorPalettes.External;
 
-namespace CytaTro.Utils.MimeRo.Importer;
+namespace CytaTro.Utils.ColorPalettes.Importer;
 
 /// <summary>
 /// 读取 Windows Terminal 设置文件.

@@ -1,4 +1,4 @@
-using CytaTro.Utils.MimeRo.External;
+using CytaTro.Utils.ColorPalettes.External;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -6,7 +6,7 @@ using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
 
-namespace CytaTro.Utils.MimeRo.Importer
+namespace CytaTro.Utils.ColorPalettes.Importer
 {
 	/// <summary>
 	/// Imports an iTerm2 .itermcolors property list, whose top-level dict holds key/value pairs

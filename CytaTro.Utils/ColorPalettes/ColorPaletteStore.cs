@@ -3,14 +3,14 @@ using System.IO;
 using System.Reflection;
 using Newtonsoft.Json;
 using System.Linq;
-using CytaTro.Utils.MimeRo.Importer;
+using CytaTro.Utils.ColorPalettes.Importer;
 
-namespace CytaTro.Utils.MimeRo
+namespace CytaTro.Utils.ColorPalettes
 {
     /// <summary>
     /// Singleton holding the embedded palettes and the importers for foreign color-scheme files.
     /// </summary>
-    public class MimeRoStore
+    public class ColorPaletteStore
     {
         /// <summary>
         /// Each name is appended to BASE_RESOURCE_NAME. A missing resource gives a null stream, and
@@ -20,10 +20,10 @@ namespace CytaTro.Utils.MimeRo
 
         private const string BASE_RESOURCE_NAME = "CytaTro.Utils.Resources.ColorPalettes.";
 
-        private static MimeRoStore m_instance;
-        public static MimeRoStore Instance
+        private static ColorPaletteStore m_instance;
+        public static ColorPaletteStore Instance
         {
-            get { return m_instance ?? (m_instance = new MimeRoStore()); }
+            get { return m_instance ?? (m_instance = new ColorPaletteStore()); }
         }
 
 
@@ -35,7 +35,7 @@ namespace CytaTro.Utils.MimeRo
         public List<ITerminalPaletteImporter> TerminalPaletteImporter { get; } = new List<ITerminalPaletteImporter>();
 
 
-        private MimeRoStore()
+        private ColorPaletteStore()
         {
             // Registration order is significant. Convert tries the importers in this order and
             // keeps the first success, and SaveFilters uses the first and last entries.

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace CytaTro.Utils.MimeRo
+namespace CytaTro.Utils.ColorPalettes
 {
     /// <summary>
     /// A named palette color. The light and dark variants and the terminal mapping are optional and

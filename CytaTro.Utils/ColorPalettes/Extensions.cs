@@ -1,4 +1,4 @@
-namespace CytaTro.Utils.MimeRo
+namespace CytaTro.Utils.ColorPalettes
 {
     public static class Extensions
     {

@@ -1,8 +1,8 @@
 using System;
 using Newtonsoft.Json;
-using CytaTro.Utils.MimeRo;
+using CytaTro.Utils.ColorPalettes;
 
-namespace CytaTro.Utils.MimeRo.Importer;
+namespace CytaTro.Utils.ColorPalettes.Importer;
 
 /// <summary>
 /// 读取 RoyalTerm 文件.

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace CytaTro.Utils.MimeRo
+namespace CytaTro.Utils.ColorPalettes
 {
     /// <summary>
     /// Palette as stored in JSON. The members are virtual so TerminalPalette can fix the flags and

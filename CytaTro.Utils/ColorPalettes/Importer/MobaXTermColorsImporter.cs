@@ -3,7 +3,7 @@ using CytaTro.Utils.DortaLio;
 using System;
 using System.Linq;
 
-namespace CytaTro.Utils.MimeRo.Importer
+namespace CytaTro.Utils.ColorPalettes.Importer
 {
 	/// <summary>
 	/// Imports a MobaXterm colour section made of Name=R,G,B lines with decimal components.

@@ -2,7 +2,7 @@ using System;
 using System.Xml;
 using System.Xml.Serialization;
 
-namespace CytaTro.Utils.MimeRo.External;
+namespace CytaTro.Utils.ColorPalettes.External;
 
 [System.SerializableAttribute()]
 [System.ComponentModel.DesignerCategoryAttribute("code")]

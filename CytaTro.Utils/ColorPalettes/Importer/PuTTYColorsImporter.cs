@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
-using CytaTro.Utils.MimeRo;
+using CytaTro.Utils.ColorPalettes;
 
-namespace CytaTro.Utils.MimeRo.Importer;
+namespace CytaTro.Utils.ColorPalettes.Importer;
 
 /// <summary>
 /// 读取 PuTTYColors 文件.

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace CytaTro.Utils.MimeRo.External;
+namespace CytaTro.Utils.ColorPalettes.External;
 
 //https://docs.microsoft.com/en-us/windows/terminal/customize-settings/color-schemes
 
