@@ -69,7 +69,7 @@ namespace CytaTro.Utils
 		}
 
 		/// <summary>
-		/// Returns public, non-abstract-checked classes whose ImplementedInterfaces contain exactly
+		/// Returns public classes, abstract ones included, whose ImplementedInterfaces contain exactly
 		/// typeof(T). Open generic interfaces do not match their closed forms.
 		/// </summary>
 		public static List<Type> GetTypesThatImplement<T>(this Assembly assembly)
@@ -106,9 +106,7 @@ namespace CytaTro.Utils
 			}
 
 			var result = Activator.CreateInstance(type, args);
-			var typedResult = (T)result;
-
-			return typedResult;
+			return (T)result;
 		}
 	}
 }

@@ -66,9 +66,7 @@ namespace CytaTro.Utils.TextHighlighting
         private Ruleset GetRulesetFromResource(string resourceName)
         {
             var ruleSetString = GetRulesetJsonStringFromResources(resourceName);
-            var ruleset = JsonConvert.DeserializeObject<Ruleset>(ruleSetString);
-
-            return ruleset;
+            return JsonConvert.DeserializeObject<Ruleset>(ruleSetString);
         }
 
         private static string GetRulesetJsonStringFromResources(string resourceName)
@@ -88,9 +86,7 @@ namespace CytaTro.Utils.TextHighlighting
             // Resources are looked up in the assembly that defines Ruleset, not the calling
             // assembly.
             var executingAssembly = typeof(Ruleset).GetTypeInfo().Assembly;
-            var resourceStream = executingAssembly.GetManifestResourceStream(resourceName);
-
-            return resourceStream;
+            return executingAssembly.GetManifestResourceStream(resourceName);
         }
 
         private IEnumerable<string> GetResourceNames()
