@@ -88,9 +88,7 @@ namespace CytaTro.Utils.ColorPalettes
         private static Palette GetPaletteFromResources(string fileName) 
 		{
             var paletteJsonString = GetPaletteJSONStringFromResources(fileName);
-            var palette = JsonConvert.DeserializeObject<Palette>(paletteJsonString);
-
-            return palette;
+            return JsonConvert.DeserializeObject<Palette>(paletteJsonString);
         }
 
         private static string GetPaletteJSONStringFromResources(string fileName) 
@@ -135,9 +133,7 @@ namespace CytaTro.Utils.ColorPalettes
         {
             var executingAssembly = typeof(Palette).GetTypeInfo().Assembly;
             var resourceName = BASE_RESOURCE_NAME + fileName;
-            var resourceStream = executingAssembly.GetManifestResourceStream(resourceName);
-
-            return resourceStream;
+            return executingAssembly.GetManifestResourceStream(resourceName);
         }
 
 

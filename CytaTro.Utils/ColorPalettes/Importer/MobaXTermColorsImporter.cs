@@ -31,8 +31,8 @@ namespace CytaTro.Utils.ColorPalettes.Importer
         private const string COLOR_WHITE = "White";
 
         public string FileExtension { get => "conf"; }
-        public string FilterString { get => $"MobaXTerm Colors (*.{"conf"})|*.{"conf"}"; }
-        public string FilterExtension { get => $"{"conf"},{this.GetType().Name}"; }
+        public string FilterString { get => "MobaXTerm Colors (*.conf)|*.conf"; }
+        public string FilterExtension { get => $"conf,{this.GetType().Name}"; }
 
         public bool Import(string input, out Exception err, out TerminalPalette palette)
         {

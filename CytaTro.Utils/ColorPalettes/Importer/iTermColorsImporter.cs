@@ -23,8 +23,8 @@ namespace CytaTro.Utils.ColorPalettes.Importer
 		private const string COLOR_SELECTION = "Selection Color";
 
 		public string FileExtension { get => "itermcolors"; }
-		public string FilterString { get => $"iTerm2 Colors (*.{"itermcolors"})|*.{"itermcolors"}"; }
-		public string FilterExtension { get => $"{"itermcolors"},{this.GetType().Name}"; }
+		public string FilterString { get => "iTerm2 Colors (*.itermcolors)|*.itermcolors"; }
+		public string FilterExtension { get => $"itermcolors,{this.GetType().Name}"; }
 
 		public bool Import(string input, out Exception err, out TerminalPalette palette)
 		{
