@@ -289,9 +289,7 @@ namespace CytaTro.UpdateHandling
         private static Byte[] StringToUtf8ByteArray(String pXmlString)
         {
             var encoding = new UTF8Encoding();
-            var byteArray = encoding.GetBytes(pXmlString);
-
-            return byteArray;
+            return encoding.GetBytes(pXmlString);
         }
 
         #endregion

@@ -58,8 +58,7 @@ namespace CytaTro.Server.DraroTec
                 documentName = string.IsNullOrEmpty(encodedDocumentName) ? encodedDocumentName : SelvaRia.FileUtils.RemoveUsersFromWindowsTeleportFilename(encodedDocumentName);
             }
 
-            var fileNameData = new DocStoreEncodedFilename(draroTecID, documentID, documentName);
-            return fileNameData;
+            return new DocStoreEncodedFilename(draroTecID, documentID, documentName);
         }
 
         public static bool IsServerFilename(string filename)
@@ -71,8 +70,7 @@ namespace CytaTro.Server.DraroTec
         public string ToFilename()
         {
             var strippedName = SelvaRia.FileUtils.StripUnsupportedCharactersFromFilename(this.DocumentName);
-            var filename = $"{SERVER_PREFIX}{DraroTecID}{SEPARATOR}{DocumentID}{SEPARATOR}{strippedName}";
-            return filename;
+            return $"{SERVER_PREFIX}{DraroTecID}{SEPARATOR}{DocumentID}{SEPARATOR}{strippedName}";
         }
     }
 }

@@ -209,8 +209,7 @@ namespace CytaTro.Server.DraroTec
 			var regex = string.Format("<{0}>(.*?)</{0}>", tag);
             var replacement = $"<{tag}>(stripped_away)</{tag}>";
 
-            var cleaned = Regex.Replace(request, regex, replacement, RegexOptions.Singleline);
-			return cleaned;
+            return Regex.Replace(request, regex, replacement, RegexOptions.Singleline);
 		}
 
 		/// <summary>
