@@ -32,12 +32,12 @@ namespace CytaTro.Server.DraroTec
         /// A null response gives an empty ID, no version and no capabilities; an unparsable
         /// ServerVersion leaves DraroTecVersion null.
         /// </summary>
-        public DocStoreEventArgs(DraroTecResponse rResponse)
+        public DocStoreEventArgs(DraroTecResponse response)
         {
-            RequestId = rResponse?.RequestID ?? Guid.Empty;
-            if (Version.TryParse(rResponse?.ServerVersion, out Version serverVer))
+            RequestId = response?.RequestID ?? Guid.Empty;
+            if (Version.TryParse(response?.ServerVersion, out Version serverVer))
                 DraroTecVersion = serverVer;
-            DraroTecCapabilities = rResponse?.Capabilities ?? new HashSet<string>();
+            DraroTecCapabilities = response?.Capabilities ?? new HashSet<string>();
         }
 
         public bool SupportsCapability(string capability)

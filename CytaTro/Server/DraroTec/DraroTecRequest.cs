@@ -28,8 +28,8 @@ namespace CytaTro.Server.DraroTec
 		{
 			try
 			{
-				var foo = Dns.GetHostEntry("");
-				foreach (var item in foo.AddressList)
+				var hostEntry = Dns.GetHostEntry("");
+				foreach (var item in hostEntry.AddressList)
 				{
 					if (item.AddressFamily == AddressFamily.InterNetwork)
 					{
@@ -180,7 +180,7 @@ namespace CytaTro.Server.DraroTec
 			// Copies first so the live arguments are never altered by sanitizing; a null
 			// RequestArguments throws here.
 			var sanitizedCopy = new Dictionary<string, string>(RequestArguments);
-			var prop = SanitizeRequestArguments(sanitizedCopy, SensitiveRequestArgumentKeys)
+			var arguments = SanitizeRequestArguments(sanitizedCopy, SensitiveRequestArgumentKeys)
                 .Select(pair => $"{pair.Key}: {Truncate(pair.Value, 250)}");
 
 			return new StringBuilder()
@@ -192,7 +192,7 @@ namespace CytaTro.Server.DraroTec
 				.AppendFormat("{0}: {1} | ", nameof(DestinationHostnames), DestinationHostnames)
                 .AppendFormat("{0}: {1} | ", nameof(DestinationUsername), DestinationUsername)
                 .AppendFormat("{0}: {1} | ", nameof(GatewayUsername), GatewayUsername)
-                .AppendFormat("Arguments {{ {0} }}", string.Join(", ", prop))
+                .AppendFormat("Arguments {{ {0} }}", string.Join(", ", arguments))
                 .ToString();
 		}
 

@@ -112,22 +112,22 @@ namespace CytaTro.Server.DraroTec
                 {
                     // XmlSerializer yields XmlNode arrays for object content it cannot map to a
                     // known type.
-                    if (item is XmlNode[] xxx)
+                    if (item is XmlNode[] nodes)
                     {
-                        if (xxx != null && xxx.Length == 3 && xxx[1] is XmlAttribute && xxx[2] != null && string.Equals(xxx[1].LocalName, "type") && xxx[1].NamespaceURI == "http://www.w3.org/2001/XMLSchema-instance")
+                        if (nodes != null && nodes.Length == 3 && nodes[1] is XmlAttribute && nodes[2] != null && string.Equals(nodes[1].LocalName, "type") && nodes[1].NamespaceURI == "http://www.w3.org/2001/XMLSchema-instance")
                         {
-                            var t = XmlConvert.ToTimeSpan(xxx[2].Value);
+                            var t = XmlConvert.ToTimeSpan(nodes[2].Value);
                             rowItems[index] = t;
                         }
                         else
                         {
                             // Nodes after the first become a string array of their inner text;
                             // node 0 is not copied, so three nodes give two strings.
-                            int ll = xxx.Length;
-                            string[] arr = new string[ll - 1];
+                            int nodeCount = nodes.Length;
+                            string[] arr = new string[nodeCount - 1];
                             for (int i = 1; i < arr.Length + 1; i++)
                             {
-                                arr[i - 1] = xxx[i].InnerText ?? "";
+                                arr[i - 1] = nodes[i].InnerText ?? "";
                             }
                             rowItems[index] = arr;
                         }
@@ -239,11 +239,11 @@ namespace CytaTro.Server.DraroTec
         /// Whitespace is kept so that whitespace in text content survives. A leading byte-order
         /// mark, as Serialize writes, is removed first.
         /// </summary>
-        public static T Deserialize<T>(string queryO)
+        public static T Deserialize<T>(string xml)
         {
             var settings = new XmlReaderSettings();
             settings.IgnoreWhitespace = false;
-            using (var sr = new StringReader(RemovePreamble(queryO)))
+            using (var sr = new StringReader(RemovePreamble(xml)))
             using (var reader = XmlReader.Create(sr, settings))
             {
                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(T));

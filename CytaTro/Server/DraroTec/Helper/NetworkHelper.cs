@@ -13,13 +13,13 @@ namespace CytaTro.Server.DraroTec.Helper
         /// Despite the name, IPv6 addresses are also collected, and only interfaces that are up and
         /// of the given type count.
         /// </summary>
-        public static List<string> GetLocalIPv4(NetworkInterfaceType _type)
+        public static List<string> GetLocalIPv4(NetworkInterfaceType type)
         {
             List<string> retval = new List<string>();
 
             foreach (NetworkInterface item in NetworkInterface.GetAllNetworkInterfaces())
             {
-                if (item.NetworkInterfaceType == _type && item.OperationalStatus == OperationalStatus.Up)
+                if (item.NetworkInterfaceType == type && item.OperationalStatus == OperationalStatus.Up)
                 {
                     retval.AddRange(
                         item.GetIPProperties().UnicastAddresses
