@@ -101,11 +101,11 @@ namespace DallaRex
                     }
                 case 5:
                     {
-                        imrfo[] p1;
-                        imrfo[] p2;
-                        ReadDynamicTrees(reader, out p1, out p2);
+                        imrfo[] literalLengths;
+                        imrfo[] distanceLengths;
+                        ReadDynamicTrees(reader, out literalLengths, out distanceLengths);
                         storedRemaining = 0;
-                        trees = imrfm.fdrou(p1, p2);
+                        trees = imrfm.fdrou(literalLengths, distanceLengths);
                         isBlockFinished = false;
                         break;
                     }
@@ -117,7 +117,7 @@ namespace DallaRex
 
             private int DecodeBlock(byte[] buffer, int offset, int length)
             {
-                int decodedBytes;
+                int symbol;
                 int count;
                 int start = offset;
                 if (blockType == 6)
@@ -142,23 +142,23 @@ namespace DallaRex
                     {
                         do
                         {
-                            decodedBytes = DecodeSymbol(reader, trees.fbdvo);
+                            symbol = DecodeSymbol(reader, trees.fbdvo);
                             // Symbol 256 ends the block, 0 to 255 are literal bytes, and 257 to
                             // 285 start a length and distance pair.
-                            isBlockFinished = (decodedBytes == 256);
+                            isBlockFinished = (symbol == 256);
                             if (isBlockFinished == true)
                             {
                                 break;
                             }
-                            if (decodedBytes < 256)
+                            if (symbol < 256)
                             {
-                                buffer[offset++] = (byte)decodedBytes;
+                                buffer[offset++] = (byte)symbol;
                                 --length;
-                                window.WriteByte((byte)decodedBytes);
+                                window.WriteByte((byte)symbol);
                             }
-                            else if (decodedBytes <= 285)
+                            else if (symbol <= 285)
                             {
-                                int repeatCount = DecodeLength(reader, decodedBytes);
+                                int repeatCount = DecodeLength(reader, symbol);
                                 int distance = DecodeDistance(reader, trees.fbdvz);
                                 // A distance must point into bytes already produced and fit inside
                                 // the window. With a window of 32769 bytes the largest accepted
@@ -252,24 +252,24 @@ namespace DallaRex
 
             private static int DecodeLength(BlockInflater.BitReader reader, int symbol)
             {
-                int count;
+                int baseLength;
                 int extraBits;
-                imrfm.fdrox(symbol, out count, out extraBits);
+                imrfm.fdrox(symbol, out baseLength, out extraBits);
 
-                return (extraBits > 0) ? count + reader.ReadBits(extraBits) : count;
+                return (extraBits > 0) ? baseLength + reader.ReadBits(extraBits) : baseLength;
             }
 
             private static int DecodeDistance(BlockInflater.BitReader reader, imrfp tree)
             {
                 int baseValue;
                 int extraBits;
-                int node = DecodeSymbol(reader, tree);
-                if (node < 0 || node >= imrfm.fbdvx.Length || node >= imrfm.fbdvy.Length)
+                int symbol = DecodeSymbol(reader, tree);
+                if (symbol < 0 || symbol >= imrfm.fbdvx.Length || symbol >= imrfm.fbdvy.Length)
                 {
                     throw new InvalidDataException("Invalid distance code in compressed data.");
                 }
-                baseValue = imrfm.fbdvx[node];
-                extraBits = imrfm.fbdvy[node];
+                baseValue = imrfm.fbdvx[symbol];
+                extraBits = imrfm.fbdvy[symbol];
                 if (extraBits > 0)
                 {
                     return baseValue + reader.ReadBits(extraBits);
@@ -282,13 +282,13 @@ namespace DallaRex
                 int[] codeLengthLengths;
                 // The header gives the literal/length count (257 to 288), the distance count (1 to
                 // 32) and the code-length code count (4 to 19).
-                int across = reader.ReadBits(5) + 257;
-                int down = reader.ReadBits(5) + 1;
-                int height = reader.ReadBits(4) + 4;
+                int literalCount = reader.ReadBits(5) + 257;
+                int distanceCount = reader.ReadBits(5) + 1;
+                int codeLengthCount = reader.ReadBits(4) + 4;
                 int[] order = imrfm.fbdvu;
 
                 codeLengthLengths = new int[19];
-                for (int i = 0; i < height; ++i)
+                for (int i = 0; i < codeLengthCount; ++i)
                 {
                     // Code-length code lengths arrive in a fixed permuted order; entries that are
                     // not sent stay zero.
@@ -298,18 +298,18 @@ namespace DallaRex
 
                 // Literal/length and distance lengths are read as one run so repeat codes can
                 // cross from one table into the other.
-                int[] codeLengths = ReadCodeLengths(reader, lengthLengthTree, across + down);
-                literalLengths = new imrfo[across];
-                for (int i = 0; i < across; ++i)
+                int[] codeLengths = ReadCodeLengths(reader, lengthLengthTree, literalCount + distanceCount);
+                literalLengths = new imrfo[literalCount];
+                for (int i = 0; i < literalCount; ++i)
                 {
                     literalLengths[i].fbdvz = codeLengths[i];
                 }
                 imrfm.fdrot(literalLengths);
 
-                distanceLengths = new imrfo[down];
-                for (int i = 0; i < down; ++i)
+                distanceLengths = new imrfo[distanceCount];
+                for (int i = 0; i < distanceCount; ++i)
                 {
-                    distanceLengths[i].fbdvz = codeLengths[i + across];
+                    distanceLengths[i].fbdvz = codeLengths[i + literalCount];
                 }
                 imrfm.fdrot(distanceLengths);
             }
@@ -328,43 +328,43 @@ namespace DallaRex
                     }
                     else if (value == 16)
                     {
-                        int across = 3 + reader.ReadBits(2);
+                        int repeat = 3 + reader.ReadBits(2);
                         // Code 16 repeats the previous length 3 to 6 times, so it cannot be the
                         // first entry. Every repeat is also checked against count so it cannot run
                         // past the array.
-                        if (c == 0 || c + across > count)
+                        if (c == 0 || c + repeat > count)
                         {
                             throw new InvalidDataException("Invalid code length repeat in compressed data.");
                         }
-                        for (int i = 0; i < across; ++i)
+                        for (int i = 0; i < repeat; ++i)
                         {
                             codeLengths[c + i] = codeLengths[c - 1];
                         }
-                        // The loop's c++ supplies the last step, so only across - 1 is added here.
-                        c += (across - 1);
+                        // The loop's c++ supplies the last step, so only repeat - 1 is added here.
+                        c += (repeat - 1);
                     }
                     else
                     {
                         // Codes 17 (3 to 10 times) and 18 (11 to 138 times) mean zero lengths. The
                         // array already holds zeros, so only c advances.
-                        int j;
+                        int zeros;
                         if (value == 17)
                         {
-                            j = 3 + reader.ReadBits(3);
-                            if (c + j > count)
+                            zeros = 3 + reader.ReadBits(3);
+                            if (c + zeros > count)
                             {
                                 throw new InvalidDataException("Invalid code length repeat in compressed data.");
                             }
-                            c += (j - 1);
+                            c += (zeros - 1);
                         }
                         else if (value == 18)
                         {
-                            j = 11 + reader.ReadBits(7);
-                            if (c + j > count)
+                            zeros = 11 + reader.ReadBits(7);
+                            if (c + zeros > count)
                             {
                                 throw new InvalidDataException("Invalid code length repeat in compressed data.");
                             }
-                            c += (j - 1);
+                            c += (zeros - 1);
                         }
                     }
                     c++;
@@ -406,13 +406,13 @@ namespace DallaRex
                     this.bitBuffer |= checked((uint)this.stream.ReadByte()) << this.bitCount;
                     this.bitCount += 8;
                 }
-                int num = (int)(this.bitBuffer >> this.bitOffset) & ((1 << count) - 1);
+                int result = (int)(this.bitBuffer >> this.bitOffset) & ((1 << count) - 1);
                 this.bitOffset += count;
                 if (this.bitCount == this.bitOffset)
                 {
                     this.bitCount = (this.bitOffset = 0);
                     this.bitBuffer = 0u;
-                    return num;
+                    return result;
                 }
                 // Consumed whole bytes are shifted out so the 32-bit buffer does not fill up over
                 // repeated reads.
@@ -422,7 +422,7 @@ namespace DallaRex
                     this.bitCount -= this.bitOffset;
                     this.bitOffset = 0;
                 }
-                return num;
+                return result;
             }
 
             internal void AlignToByte()
@@ -489,11 +489,11 @@ namespace DallaRex
                 // 5 puts 2 bytes at 8 and 9, then 3 bytes at 0 to 2, leaving position at 3.
                 if (this.position + count > this.Size)
                 {
-                    int num = this.Size - this.position;
-                    int num2 = this.position + count - this.Size;
-                    Array.Copy(source, offset + num, this.buffer, 0, num2);
-                    Array.Copy(source, offset, this.buffer, this.position, num);
-                    this.position = num2;
+                    int firstPart = this.Size - this.position;
+                    int secondPart = this.position + count - this.Size;
+                    Array.Copy(source, offset + firstPart, this.buffer, 0, secondPart);
+                    Array.Copy(source, offset, this.buffer, this.position, firstPart);
+                    this.position = secondPart;
                     return;
                 }
                 Array.Copy(source, offset, this.buffer, this.position, count);
@@ -517,17 +517,17 @@ namespace DallaRex
                 }
                 else
                 {
-                    // The start lies before index 0 and wraps to the end of the buffer. num is how
-                    // many bytes come from the tail before the copy continues at index 0.
-                    int num = distance - this.position;
-                    if (num < count)
+                    // The start lies before index 0 and wraps to the end of the buffer. tailLength is
+                    // how many bytes come from the tail before the copy continues at index 0.
+                    int tailLength = distance - this.position;
+                    if (tailLength < count)
                     {
-                        Array.Copy(this.buffer, 0, array, num, count - num);
-                        Array.Copy(this.buffer, this.Size - num, array, 0, num);
+                        Array.Copy(this.buffer, 0, array, tailLength, count - tailLength);
+                        Array.Copy(this.buffer, this.Size - tailLength, array, 0, tailLength);
                     }
                     else
                     {
-                        Array.Copy(this.buffer, this.Size - num, array, 0, count);
+                        Array.Copy(this.buffer, this.Size - tailLength, array, 0, count);
                     }
                 }
                 return array;
