@@ -117,10 +117,10 @@ namespace CytaTro.Server.DraroTec
             // wall time. Example: string +060 with a local offset of +120 gives UtcDiff -60, so 60
             // minutes are added. The local offset is taken at the unshifted time.
             var localTZ = TimeZoneInfo.Local;
-            var dtResult = localTZ.GetUtcOffset(dateTimeResult);
-            var durDT = dtResult.Ticks / TimeSpan.TicksPerMinute;
+            var localOffset = localTZ.GetUtcOffset(dateTimeResult);
+            var localOffsetMinutes = localOffset.Ticks / TimeSpan.TicksPerMinute;
 
-            var UtcOf = 0;
+            var utcOffset = 0;
             var sign = dmtf.Substring(22, 3);
             long UtcDiff = 0;
             if ("***" != sign)
@@ -129,14 +129,14 @@ namespace CytaTro.Server.DraroTec
                 sign = dmtf.Substring(21, 4);
                 try
                 {
-                    UtcOf = int.Parse(sign, formatProvider);
+                    utcOffset = int.Parse(sign, formatProvider);
                 }
                 catch
                 {
                     throw new ArgumentOutOfRangeException();
                 }
 
-                UtcDiff = UtcOf - durDT;
+                UtcDiff = utcOffset - localOffsetMinutes;
                 dateTimeResult = dateTimeResult.AddMinutes(UtcDiff * -1);
             }
 
@@ -145,14 +145,14 @@ namespace CytaTro.Server.DraroTec
 
         public static string ToDmtfDateTime(DateTime dateTime)
         {
-            string dmtfDateTime = string.Empty;
+            string utcOffsetText = string.Empty;
             var localTZ = TimeZoneInfo.Local;
 
             var ts = localTZ.GetUtcOffset(dateTime);
             var utcOffset = ts.Ticks / TimeSpan.TicksPerMinute;
 
             IFormatProvider formatProvider = new System.Globalization.NumberFormatInfo();
-            dmtfDateTime = (utcOffset < 0 ? "-" : "+") + Math.Abs(utcOffset).ToString("000", formatProvider);
+            utcOffsetText = (utcOffset < 0 ? "-" : "+") + Math.Abs(utcOffset).ToString("000", formatProvider);
             string tmpDateTimeStr = dateTime.Year.ToString("0000", formatProvider);
             tmpDateTimeStr += dateTime.Month.ToString("00", formatProvider);
             tmpDateTimeStr += dateTime.Day.ToString("00", formatProvider);
@@ -165,8 +165,8 @@ namespace CytaTro.Server.DraroTec
 
             // Sub-second ticks times 1000 divided by 10,000 gives microseconds, e.g. 1,234,567
             // ticks gives 123456 and the seventh digit is truncated.
-            var tickss = ((dateTime.Ticks - dtmp.Ticks) * 1000) / TimeSpan.TicksPerMillisecond;
-            var tickString = tickss.ToString(formatProvider);
+            var microseconds = ((dateTime.Ticks - dtmp.Ticks) * 1000) / TimeSpan.TicksPerMillisecond;
+            var tickString = microseconds.ToString(formatProvider);
 
             if (tickString.Length > 6)
             {
@@ -174,7 +174,7 @@ namespace CytaTro.Server.DraroTec
             }
 
             tmpDateTimeStr += tickString.PadLeft(6, '0');
-            tmpDateTimeStr += dmtfDateTime;
+            tmpDateTimeStr += utcOffsetText;
             return tmpDateTimeStr;
         }
 
@@ -265,9 +265,9 @@ namespace CytaTro.Server.DraroTec
             // "00000001020304.500000:000", 25 characters.
             var tmpTimeSpan = new TimeSpan(timeSpan.Days, timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, 0);
 
-            var tickss = ((timeSpan.Ticks - tmpTimeSpan.Ticks) * 1000) / TimeSpan.TicksPerMillisecond;
+            var microseconds = ((timeSpan.Ticks - tmpTimeSpan.Ticks) * 1000) / TimeSpan.TicksPerMillisecond;
 
-            string tickString = tickss.ToString(formatProvider);
+            string tickString = microseconds.ToString(formatProvider);
 
             if (tickString.Length > 6)
             {
