@@ -162,16 +162,16 @@ internal sealed class MessageRouter
 			case WorkerMessageType.KeyDown:
 				{
 				KeySymbolInput keyDownInput = _channel.DeserializePayload<KeySymbolInput>(message.PayloadJson);
-				// The key symbol is converted through uint and then int before becoming a
-				// KeySymbol, so values at or above 2^31 keep their bit pattern. For example,
-				// 0x80000000 becomes int.MinValue.
-				session.SendKeyDown((KeySymbol)(int)(uint)keyDownInput.KeySymbol);
+				// The key symbol is converted through int before becoming a KeySymbol, so
+				// values at or above 2^31 keep their bit pattern. For example, 0x80000000
+				// becomes int.MinValue.
+				session.SendKeyDown((KeySymbol)(int)keyDownInput.KeySymbol);
 				break;
 			}
 			case WorkerMessageType.KeyUp:
 				{
 				KeySymbolInput keySymbolInput = _channel.DeserializePayload<KeySymbolInput>(message.PayloadJson);
-				session.SendKeyUp((KeySymbol)(int)(uint)keySymbolInput.KeySymbol);
+				session.SendKeyUp((KeySymbol)(int)keySymbolInput.KeySymbol);
 				break;
 			}
 			case WorkerMessageType.MouseMove:
