@@ -34,7 +34,7 @@ internal sealed class MessageRouter
 				return new HelloResponse
 				{
 					ProtocolVersion = 4,
-					WorkerProcessId = global::System.Environment.ProcessId,
+					WorkerProcessId = Environment.ProcessId,
 					WorkerVersion = typeof(Program).Assembly.GetName().Version?.ToString()
 				};
 
@@ -42,7 +42,7 @@ internal sealed class MessageRouter
 				{
 				// Connect and ResolutionSet fail on a missing payload, while the other request
 				// cases fall back to defaults or a false result.
-				ConnectOptions options = _channel.DeserializePayload<ConnectOptions>(message.PayloadJson) ?? throw new global::System.InvalidOperationException("The VNC connect options payload is missing.");
+				ConnectOptions options = _channel.DeserializePayload<ConnectOptions>(message.PayloadJson) ?? throw new InvalidOperationException("The VNC connect options payload is missing.");
 				await _host.ConnectAsync(options, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 				return Empty.Instance;
 			}
@@ -77,7 +77,7 @@ internal sealed class MessageRouter
 
 			case WorkerMessageType.ResolutionSet:
 				{
-				ResolutionRequest resolutionRequest = _channel.DeserializePayload<ResolutionRequest>(message.PayloadJson) ?? throw new global::System.InvalidOperationException("The dynamic resolution request payload is missing.");
+				ResolutionRequest resolutionRequest = _channel.DeserializePayload<ResolutionRequest>(message.PayloadJson) ?? throw new InvalidOperationException("The dynamic resolution request payload is missing.");
 				return new BooleanResult
 				{
 					Result = _host.GetSession()?.SetResolution(resolutionRequest.WidthInPixels, resolutionRequest.HeightInPixels, resolutionRequest.ScaleFactor) ?? false

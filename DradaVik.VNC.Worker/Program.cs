@@ -17,11 +17,11 @@ internal static class Program
 		{
 			// The companion libraries are checked before any argument is parsed or any pipe is
 			// opened. The error message goes to stderr, because no channel exists yet.
-			WorkerSignatureValidator.EnsureTrustedValviRexFiles(global::System.AppContext.BaseDirectory, "DradaVik.VNC.Shared.dll", "DradaVik.Worker.Shared.dll");
+			WorkerSignatureValidator.EnsureTrustedValviRexFiles(AppContext.BaseDirectory, "DradaVik.VNC.Shared.dll", "DradaVik.Worker.Shared.dll");
 		}
-		catch (global::System.Exception ex)
+		catch (Exception ex)
 		{
-			global::System.Console.Error.WriteLine(ex.Message);
+			Console.Error.WriteLine(ex.Message);
 			return 3;
 		}
 
