@@ -2,17 +2,17 @@ using System;
 
 using System.IO;
 
-internal sealed class mwacn
+internal sealed class Inflater
 {
-    public static void ocrqo(Stream source, Stream destination)
+    public static void Decompress(Stream source, Stream destination)
     {
-        // Copies until the inflater returns 0, which ocrqp only does once every block, including
+        // Copies until the inflater returns 0, which Read only does once every block, including
         // the final one, is consumed.
         byte[] buffer = new byte[4096];
-        efpxi inflater = new efpxi(source);
+        InflateReader inflater = new InflateReader(source);
         while (true)
         {
-            int read = inflater.ocrqp(buffer, 0, buffer.Length);
+            int read = inflater.Read(buffer, 0, buffer.Length);
             if (read <= 0)
             {
                 break;
@@ -26,7 +26,7 @@ internal sealed class mwacn
     /// and pendingDistance and finished on the next call, so output can be pulled in chunks of any
     /// size.
     /// </summary>
-    public sealed class efpxi
+    public sealed class InflateReader
     {
         private BitReader bitReader;
 
@@ -56,7 +56,7 @@ internal sealed class mwacn
 
         private int pendingDistance = -1;
 
-        public efpxi(Stream source)
+        public InflateReader(Stream source)
         {
             bitReader = new BitReader(source);
         }
@@ -65,7 +65,7 @@ internal sealed class mwacn
         /// Fills up to count bytes. It returns fewer only when the stream ends, so a return of 0
         /// means end of data.
         /// </summary>
-        public int ocrqp(byte[] buffer, int offset, int count)
+        public int Read(byte[] buffer, int offset, int count)
         {
             if (count == 0 || endOfStream)
             {
@@ -229,11 +229,11 @@ internal sealed class mwacn
         /// Skips count decompressed bytes in chunks of 1024. It returns false if the data ends
         /// first.
         /// </summary>
-        public bool ocrqt(int count)
+        public bool Skip(int count)
         {
             byte[] buffer = new byte[1024];
             int read;
-            while (count > 0 && (read = ocrqp(buffer, 0, Math.Min(1024, count))) > 0)
+            while (count > 0 && (read = Read(buffer, 0, Math.Min(1024, count))) > 0)
             {
                 count -= read;
             }
@@ -243,13 +243,13 @@ internal sealed class mwacn
         /// <summary>
         /// Reads and discards everything up to the end of the data.
         /// </summary>
-        public void ocrqu()
+        public void SkipToEnd()
         {
             byte[] buffer = new byte[1024];
             do
             {
             }
-            while (ocrqp(buffer, 0, 1024) > 0);
+            while (Read(buffer, 0, 1024) > 0);
         }
 
         private static int DecodeSymbol(BitReader reader, mwacl node)
