@@ -53,8 +53,7 @@ namespace TaltaBex
             using (MemoryStream source = new MemoryStream(System.Text.UTF8Encoding.UTF8.GetBytes(data)))
             using (MemoryStream destination = new MemoryStream())
             {
-                FileEncryption fileEncryption = new FileEncryption { Algorithm = FileEncryptionAlgorithm.Blowfish };
-                FileEncryption profile = fileEncryption;
+                FileEncryption profile = new FileEncryption { Algorithm = FileEncryptionAlgorithm.Blowfish };
                 profile.SetKey(key, KeyDerivationAlgorithm.MD5);
                 profile.Encrypt(source, destination);
                 byte[] buffer = destination.ToArray();
@@ -79,8 +78,7 @@ namespace TaltaBex
             using (MemoryStream source = new MemoryStream(data))
             using (MemoryStream destination = new MemoryStream())
             {
-                FileEncryption fileEncryption = new FileEncryption { Algorithm = FileEncryptionAlgorithm.Blowfish };
-                var profile = fileEncryption;
+                FileEncryption profile = new FileEncryption { Algorithm = FileEncryptionAlgorithm.Blowfish };
                 profile.SetKey(key, KeyDerivationAlgorithm.MD5);
                 profile.Encrypt(source, destination);
                 encrypted = destination.ToArray();
@@ -104,8 +102,7 @@ namespace TaltaBex
             using (MemoryStream source = new MemoryStream(data_byte))
             using (MemoryStream destination = new MemoryStream())
             {
-                FileEncryption fileEncryption = new FileEncryption { Algorithm = FileEncryptionAlgorithm.Blowfish };
-                var profile = fileEncryption;
+                FileEncryption profile = new FileEncryption { Algorithm = FileEncryptionAlgorithm.Blowfish };
                 profile.SetKey(key, KeyDerivationAlgorithm.MD5);
                 profile.Decrypt(source, destination);
                 byte[] buffer = destination.ToArray();
@@ -131,8 +128,7 @@ namespace TaltaBex
             using (MemoryStream source = new MemoryStream(data))
             using (MemoryStream destination = new MemoryStream())
             {
-                FileEncryption fileEncryption = new FileEncryption { Algorithm = FileEncryptionAlgorithm.Blowfish };
-                var profile = fileEncryption;
+                FileEncryption profile = new FileEncryption { Algorithm = FileEncryptionAlgorithm.Blowfish };
                 profile.SetKey(key, KeyDerivationAlgorithm.MD5);
                 profile.Decrypt(source, destination);
                 decrypted = destination.ToArray();
@@ -172,9 +168,7 @@ namespace TaltaBex
             byte[] hashBytes = alg.ComputeHash(pswdBytes);
             string hashrow = FormatBytes(hashBytes);
             hashrow = hashrow.Replace(Environment.NewLine, string.Empty);
-            string hash = realSalt + hashrow;
-
-            return hash;
+            return realSalt + hashrow;
         }
 
         private static string GetPasswordSHA256(string pass)
