@@ -171,14 +171,14 @@ namespace TaltaBex
             return realSalt + hashrow;
         }
 
-        private static string GetPasswordSHA256(string pass)
+        private static string GetSaltFromHash(string hash)
         {
-            if (string.IsNullOrEmpty(pass))
+            if (string.IsNullOrEmpty(hash))
             {
                 return string.Empty;
             }
 
-            return pass.Substring(0, 128);
+            return hash.Substring(0, 128);
         }
 
         private static byte[] StringToByteArray(string hex)
@@ -196,7 +196,7 @@ namespace TaltaBex
         public override bool VerifyPassword(string hash, string password)
         {
             // znovu vytvorim hash se stejnym solem nad heslem, ktere user zadal
-            string checkedHash = GetPasswordHash(password, GetPasswordSHA256(hash));
+            string checkedHash = GetPasswordHash(password, GetSaltFromHash(hash));
             return DallaRexUtilities.StringsEqual(hash, checkedHash);
         }
 
