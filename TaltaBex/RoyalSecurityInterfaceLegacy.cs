@@ -108,7 +108,7 @@ namespace TaltaBex
       CheckForDecryptKey(key);
  
       // convert the input string to an array of bytes
-      byte[] toDecrypt = CnvertPassWordFrom64Bit(value);
+      byte[] toDecrypt = ConvertFromBase64(value);
 
       // extract the salt which was prepended during the encrypt stage
       Rfc2898DeriveBytes salt = new Rfc2898DeriveBytes(key, GetSaltFromBytes(toDecrypt));
@@ -163,7 +163,7 @@ namespace TaltaBex
       return returnBytes;
     }
 
-    private byte[] CnvertPassWordFrom64Bit(string stringValue)
+    private byte[] ConvertFromBase64(string stringValue)
     {
       byte[] toDecrypt = System.Convert.FromBase64String(stringValue);
       if (toDecrypt.Length < 8)
