@@ -16,7 +16,7 @@ namespace TaltaBex
 
       if(usePasswordWhenNoPrompt)
       {
-        key = securityHash;
+        key = defaultKey;
       }
       else
       {
@@ -252,6 +252,6 @@ namespace TaltaBex
     /// <summary>
     /// Default key used when no password is supplied.
     /// </summary>
-    private readonly string securityHash = Strings.GENERIC_PROTECTION_PASSWORD;
+    private readonly string defaultKey = Strings.GENERIC_PROTECTION_PASSWORD;
   }
 }
