@@ -109,14 +109,14 @@ namespace ValviRex.Extensions.Logging
 		/// Every property and object key gets the same prefix, so a property and an object with the
 		/// same key overwrite each other; the last write wins.
 		/// </summary>
-		internal static string GetObjectKeyPrefix(string name)
+		internal static string GetObjectKey(string name)
 		{
 			return string.Concat(ObjectKeyPrefix, name);
 		}
 
 		public ILogScopeBuilder WithObject(string? key, object? value)
 		{
-			string name = GetObjectKeyPrefix(key);
+			string name = GetObjectKey(key);
 			this._objectDictionary[name] = SerializeObject(value);
 			return this;
 		}
@@ -159,7 +159,7 @@ namespace ValviRex.Extensions.Logging
 		{
 			foreach ((string key, object value) tuple in properties)
 			{
-				string name = GetObjectKeyPrefix(tuple.key);
+				string name = GetObjectKey(tuple.key);
 				this._objectDictionary[name] = tuple.value;
 			}
 
@@ -173,7 +173,7 @@ namespace ValviRex.Extensions.Logging
 				while (enumerator.MoveNext())
 				{
 					KeyValuePair<string, object> current = enumerator.Current;
-					string name = GetObjectKeyPrefix(current.Key);
+					string name = GetObjectKey(current.Key);
 					this._objectDictionary[name] = current.Value;
 				}
 			}
