@@ -89,18 +89,17 @@ internal class xlwpm : xlwpi, IVT100Decoder
         }
     }
 
-    protected virtual string wojxn()
+    protected virtual string ReportDeviceId()
     {
         foreach (var client in clients)
         {
-            var id = client.ReportDeviceId(this);
-            return id;
+            return client.ReportDeviceId(this);
         }
 
         return xlwpn.tqusk(17743);
     }
 
-    protected virtual DeviceStatus wojxo()
+    protected virtual DeviceStatus ReportDeviceStatus()
     {
         foreach (var client in clients)
         {
@@ -112,13 +111,13 @@ internal class xlwpm : xlwpi, IVT100Decoder
         return DeviceStatus.Failure;
     }
 
-    protected virtual void wojxp(Size size)
+    protected virtual void UpdateTerminalSize(Size size)
     {
         foreach (var client in clients)
             client.UpdateTerminalSize(this, size);
     }
 
-    protected virtual void wojxq(Point position)
+    protected virtual void UpdateCursorPosition(Point position)
     {
         foreach (var client in clients)
             client.UpdateCursorPosition(this, position);
