@@ -7,28 +7,28 @@ namespace DraroTec.ManagementEndpoint.Module.Proxmox
 {
     public class ProxmoxConnectionManager
     {
-        public static ProxmoxClient ConnectAndLogin(string? serviceUrl, int apiPort, DraroTecRequest request, bool ignoreCertificateErrors)
+        public static ProxmoxClient ConnectAndLogin(string? serviceUrlScheme, int apiPort, DraroTecRequest request, bool ignoreCertificateErrors)
         {
             if (request == null)
             {
                 throw new ArgumentNullException("request");
             }
-            string commandId = request.DestinationHostnames;
-            if (string.IsNullOrWhiteSpace(commandId))
+            string hostname = request.DestinationHostnames;
+            if (string.IsNullOrWhiteSpace(hostname))
             {
                 throw new ProxmoxApiException("Missing command id.");
             }
-            if (string.IsNullOrWhiteSpace(serviceUrl))
+            if (string.IsNullOrWhiteSpace(serviceUrlScheme))
             {
-                serviceUrl = "https";
+                serviceUrlScheme = "https";
             }
             if (apiPort <= 0)
             {
                 apiPort = 8006;
             }
             ProxmoxAuth proxmoxAuth = BuildAuth(request.DestinationUsername, request.RequestArguments.GetValueOrDefault(nameof(request.DestinationPassword), request.DestinationPassword));
-            string  text = $"{serviceUrl}://{commandId}:{apiPort}";
-            ProxmoxClient proxmoxClient = new ProxmoxClient(text, proxmoxAuth, ignoreCertificateErrors, null);
+            string baseUrl = $"{serviceUrlScheme}://{hostname}:{apiPort}";
+            ProxmoxClient proxmoxClient = new ProxmoxClient(baseUrl, proxmoxAuth, ignoreCertificateErrors, null);
             if (proxmoxAuth.Mode == ProxmoxAuthMode.UsernamePassword)
             {
                 try
