@@ -15,11 +15,11 @@ internal class ProxmoxGetVmOrContainerCommandCommand : ProxmoxConnectionCommand
     /// <summary>
     /// Sample tag value used only in the 9004 debug row's Tags column.
     /// </summary>
-    private const string ConfiguredDebugValueLegacy = "debug-configured;debug-accent";
+    private const string DebugTags = "debug-configured;debug-accent";
     /// <summary>
     /// Sample tag style used in the ClusterProxmoxTagStyle column of every debug row.
     /// </summary>
-    private const string ConfiguredDebugValueCanonical = "debug-configured:B03721:FFFFFF";
+    private const string DebugTagStyle = "debug-configured:B03721:FFFFFF";
 
     public override string Name => "proxmoxgetvmorcontainercommand";
 
@@ -184,7 +184,7 @@ internal class ProxmoxGetVmOrContainerCommandCommand : ProxmoxConnectionCommand
             "https://server.example:8006",
             string.Empty,
             string.Empty,
-            ConfiguredDebugValueCanonical,
+            DebugTagStyle,
             true,
             request.DestinationHostnames
         );
@@ -208,7 +208,7 @@ internal class ProxmoxGetVmOrContainerCommandCommand : ProxmoxConnectionCommand
             "https://server.example:8006",
             string.Empty,
             "backup",
-            ConfiguredDebugValueCanonical,
+            DebugTagStyle,
             true,
             request.DestinationHostnames
         );
@@ -232,7 +232,7 @@ internal class ProxmoxGetVmOrContainerCommandCommand : ProxmoxConnectionCommand
             "https://server.example:8006",
             string.Empty,
             string.Empty,
-            ConfiguredDebugValueCanonical,
+            DebugTagStyle,
             true,
             request.DestinationHostnames
         );
@@ -254,9 +254,9 @@ internal class ProxmoxGetVmOrContainerCommandCommand : ProxmoxConnectionCommand
             0x200000000L,
             "server.example",
             "https://server.example:8006",
-            ConfiguredDebugValueLegacy,
+            DebugTags,
             string.Empty,
-            ConfiguredDebugValueCanonical,
+            DebugTagStyle,
             true,
             request.DestinationHostnames
         );
@@ -280,7 +280,7 @@ internal class ProxmoxGetVmOrContainerCommandCommand : ProxmoxConnectionCommand
             "https://server.example:8006",
             string.Empty,
             string.Empty,
-            ConfiguredDebugValueCanonical,
+            DebugTagStyle,
             true,
             request.DestinationHostnames
         );
@@ -304,7 +304,7 @@ internal class ProxmoxGetVmOrContainerCommandCommand : ProxmoxConnectionCommand
             "https://server.example:8006",
             string.Empty,
             string.Empty,
-            ConfiguredDebugValueCanonical,
+            DebugTagStyle,
             true,
             request.DestinationHostnames
         );
