@@ -21,27 +21,27 @@ internal class ProxmoxStartTasksCommand : ProxmoxConnectionCommand
     public override void HandleRequest(DraroTecRequest request, ResponseBuilder response)
     {
         base.HandleRequest(request, response);
-        string value = string.Empty;
+        string tasks = string.Empty;
         int timeoutSeconds = 300;
         int pollIntervalMs = 500;
         foreach (RalteBexModuleCommandArgument parameter in Parameters)
         {
             if (parameter.Name == "Tasks")
             {
-                value = parameter.GetValue(this.GetArgumentValue(request));
+                tasks = parameter.GetValue(this.GetArgumentValue(request));
                 continue;
             }
             if (parameter.Name == "TimeoutSeconds")
             {
-                if (int.TryParse(parameter.GetValue(this.GetArgumentValue(request)), out var result) && result > 0)
+                if (int.TryParse(parameter.GetValue(this.GetArgumentValue(request)), out var seconds) && seconds > 0)
                 {
-                    timeoutSeconds = result;
+                    timeoutSeconds = seconds;
                 }
                 continue;
             }
-            if (parameter.Name == "PollIntervalMs" && int.TryParse(parameter.GetValue(this.GetArgumentValue(request)), out var result2) && result2 > 0)
+            if (parameter.Name == "PollIntervalMs" && int.TryParse(parameter.GetValue(this.GetArgumentValue(request)), out var milliseconds) && milliseconds > 0)
             {
-                pollIntervalMs = result2;
+                pollIntervalMs = milliseconds;
             }
         }
         response.AddColumn("Node", "Node", typeof(string), false, false, false);
@@ -64,7 +64,7 @@ internal class ProxmoxStartTasksCommand : ProxmoxConnectionCommand
             proxmoxClient = ConnectAndLogin(serviceUrlScheme, apiPort, request, ignoreCertificateErrors);
             TimeSpan timeout = TimeSpan.FromSeconds(timeoutSeconds);
             TimeSpan pollInterval = TimeSpan.FromMilliseconds(pollIntervalMs);
-            string[] tokens = value.Split(';');
+            string[] tokens = tasks.Split(';');
             foreach (string taskToken in tokens)
             {
                 if (string.IsNullOrWhiteSpace(taskToken))
@@ -77,7 +77,7 @@ internal class ProxmoxStartTasksCommand : ProxmoxConnectionCommand
                 if (slashIndex < 0)
                 {
                     upid = taskToken.Trim();
-                    node = GetUpidNodeFromUpidInline(upid);
+                    node = GetNodeFromUpid(upid);
                     if (string.IsNullOrWhiteSpace(node))
                     {
                         throw new ProxmoxApiException("Task '" + upid + "' is not a UPID or node/UPID.");
@@ -122,21 +122,21 @@ internal class ProxmoxStartTasksCommand : ProxmoxConnectionCommand
         response.SetTotalCount(rowCount);
         response.Write((failedCount != 0) ? 1 : 0);
     }
-    private static string? GetUpidNodeFromUpidInline(string taskToken)
+    private static string? GetNodeFromUpid(string upid)
     {
-        if (string.IsNullOrWhiteSpace(taskToken))
+        if (string.IsNullOrWhiteSpace(upid))
         {
             return null;
         }
-        if (!taskToken.StartsWith("UPID:", StringComparison.OrdinalIgnoreCase))
+        if (!upid.StartsWith("UPID:", StringComparison.OrdinalIgnoreCase))
         {
             return null;
         }
-        int separatorIndex = taskToken.IndexOf(':', 5);
+        int separatorIndex = upid.IndexOf(':', 5);
         if (separatorIndex <= 5)
         {
             return null;
         }
-        return taskToken.Substring(5, separatorIndex - 5);
+        return upid.Substring(5, separatorIndex - 5);
     }
 }
