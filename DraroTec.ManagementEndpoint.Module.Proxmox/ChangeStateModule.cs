@@ -101,7 +101,7 @@ internal sealed class ChangeStateModule : ProxmoxConnectionCommand
         }
         finally
         {
-            (proxmox as IDisposable)?.Dispose();
+            proxmox?.Dispose();
         }
     }
 

@@ -58,7 +58,7 @@ internal sealed class ListInstancesModule : ProxmoxConnectionCommand
         }
         finally
         {
-            (proxmox as IDisposable)?.Dispose();
+            proxmox?.Dispose();
         }
     }
 }
