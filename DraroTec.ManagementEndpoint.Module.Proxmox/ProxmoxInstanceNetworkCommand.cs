@@ -52,26 +52,26 @@ internal partial class ProxmoxInstanceNetworkCommand : soexj
         try
         {
             proxmoxClient = ProxmoxClientFactory.Create(dihkw, dihkx, request, dihky);
-            string[] array = instancesArg.Split(';');
-            foreach (string target in array)
+            string[] targets = instancesArg.Split(';');
+            foreach (string target in targets)
             {
                 if (string.IsNullOrWhiteSpace(target))
                 {
                     continue;
                 }
-                string[] array2 = target.Split('/');
-                if (array2.Length != 3)
+                string[] parts = target.Split('/');
+                if (parts.Length != 3)
                 {
                     throw new Exception(soeyk.tkkor(5610) + target + soeyk.tkkor(5432));
                 }
                 // The three parts are host, type and id, in that order.
-                string src = array2[0];
-                string dest = array2[1];
-                string src2 = array2[2];
+                string host = parts[0];
+                string type = parts[1];
+                string vmId = parts[2];
                 ProxmoxVmConfig? vmConfig = null;
                 try
                 {
-                    vmConfig = proxmoxClient.GetVmConfigAsync(src, dest, src2).GetAwaiter().GetResult();
+                    vmConfig = proxmoxClient.GetVmConfigAsync(host, type, vmId).GetAwaiter().GetResult();
                 }
                 catch (ProxmoxApiException)
                 {
@@ -79,15 +79,15 @@ internal partial class ProxmoxInstanceNetworkCommand : soexj
                     continue;
                 }
 
-                List<NetworkCard> actualNics = ParseNetworkCards(dest, vmConfig);
+                List<NetworkCard> actualNics = ParseNetworkCards(type, vmConfig);
                 Dictionary<string, List<string>>? agentIpMap = null;
                 // Only one instance type is queried through the guest agent. Agent failures are
                 // ignored, and the rows then use only the configured addresses.
-                if (string.Equals(dest, soeyk.tkkor(5806), StringComparison.Ordinal))
+                if (string.Equals(type, soeyk.tkkor(5806), StringComparison.Ordinal))
                 {
                     try
                     {
-                        ProxmoxAgentInterfacesResponse runtimeIfaces = proxmoxClient.GetQemuAgentNetworkInterfacesAsync(src, src2).GetAwaiter().GetResult();
+                        ProxmoxAgentInterfacesResponse runtimeIfaces = proxmoxClient.GetQemuAgentNetworkInterfacesAsync(host, vmId).GetAwaiter().GetResult();
                         agentIpMap = BuildAgentIpMap(runtimeIfaces);
                     }
                     catch (ProxmoxApiException) { }
@@ -100,7 +100,7 @@ internal partial class ProxmoxInstanceNetworkCommand : soexj
                 {
                     foreach (KeyValuePair<string, List<string>> agentNic in agentIpMap)
                     {
-                        response.AddRow(src2, src, dest, string.Empty, agentNic.Key, string.Empty, string.Join(soeyk.tkkor(5781), agentNic.Value), soeyk.tkkor(5778), RequestUtils.GetRequestSender(request));
+                        response.AddRow(vmId, host, type, string.Empty, agentNic.Key, string.Empty, string.Join(soeyk.tkkor(5781), agentNic.Value), soeyk.tkkor(5778), RequestUtils.GetRequestSender(request));
                         instanceCount++;
                     }
 
@@ -152,7 +152,7 @@ internal partial class ProxmoxInstanceNetworkCommand : soexj
                         status = (!string.IsNullOrEmpty(nic.Ip) ? soeyk.tkkor(5884) : soeyk.tkkor(5778));
                     }
 
-                    response.AddRow(src2, src, dest, nic.Name, nic.Mac, nic.Vlan, string.Join(soeyk.tkkor(5781), mergedIps), status, RequestUtils.GetRequestSender(request));
+                    response.AddRow(vmId, host, type, nic.Name, nic.Mac, nic.Vlan, string.Join(soeyk.tkkor(5781), mergedIps), status, RequestUtils.GetRequestSender(request));
                     instanceCount++;
                 }
 
@@ -187,23 +187,23 @@ internal partial class ProxmoxInstanceNetworkCommand : soexj
                 card.Name = key;
                 // Each entry is a comma-separated list of "name=value" pairs. A part without '='
                 // becomes a name with an empty value.
-                string[] array = entry.Split(',');
-                foreach (string text in array)
+                string[] pairs = entry.Split(',');
+                foreach (string pair in pairs)
                 {
-                    if (!string.IsNullOrWhiteSpace(text))
+                    if (!string.IsNullOrWhiteSpace(pair))
                     {
-                        int num = text.IndexOf('=');
+                        int separatorIndex = pair.IndexOf('=');
                         string name;
                         string value;
-                        if (num < 0)
+                        if (separatorIndex < 0)
                         {
-                            name = text.Trim();
+                            name = pair.Trim();
                             value = string.Empty;
                         }
                         else
                         {
-                            name = text.Substring(0, num).Trim();
-                            value = text.Substring(num + 1).Trim();
+                            name = pair.Substring(0, separatorIndex).Trim();
+                            value = pair.Substring(separatorIndex + 1).Trim();
                         }
                         if (string.Equals(name, soeyk.tkkor(3877), StringComparison.OrdinalIgnoreCase))
                         {
@@ -288,7 +288,7 @@ internal partial class ProxmoxInstanceNetworkCommand : soexj
     private static Dictionary<string, List<string>> BuildAgentIpMap(ProxmoxAgentInterfacesResponse? agentResponse)
     {
         Dictionary<string, List<string>> result = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
-        if (((agentResponse != null) ? agentResponse.Result : null) == null)
+        if (agentResponse?.Result == null)
         {
             return result;
         }

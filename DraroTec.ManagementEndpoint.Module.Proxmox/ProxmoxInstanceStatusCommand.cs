@@ -73,26 +73,26 @@ internal class ProxmoxInstanceStatusCommand : soexj
             proxmoxClient = ProxmoxClientFactory.Create(dihkw, dihkx, request, dihky);
             // A blank or empty argument yields no usable entries, so the command completes with
             // zero rows and no error.
-            string[] array = instancesArg.Split(';');
-            foreach (string target in array)
+            string[] targets = instancesArg.Split(';');
+            foreach (string target in targets)
             {
                 if (string.IsNullOrWhiteSpace(target))
                 {
                     continue;
                 }
-                string[] array2 = target.Split('/');
+                string[] parts = target.Split('/');
                 // A badly formed entry throws and stops the whole command, unlike an API failure,
                 // which only skips that one instance.
-                if (array2.Length != 3)
+                if (parts.Length != 3)
                 {
                     // The offending entry is included in the exception text so the bad input can
                     // be identified.
                     throw new Exception(soeyk.tkkor(3482) + target + soeyk.tkkor(3540));
                 }
 
-                string host = array2[0];
-                string type = array2[1];
-                string vmId = array2[2];
+                string host = parts[0];
+                string type = parts[1];
+                string vmId = parts[2];
 
                 ProxmoxVmStatus? vmStatus;
                 try
