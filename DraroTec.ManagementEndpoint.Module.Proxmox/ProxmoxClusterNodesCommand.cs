@@ -49,7 +49,7 @@ internal class ProxmoxClusterNodesCommand : soexj
                 {
                     // The API reports Online and Local as integers, so only the value 1 counts as
                     // true.
-                    response.AddRow(item.Name ?? string.Empty, item.Identifier ?? string.Empty, item.Online == 1, item.Local == 1, (long)item.Nodeid, item.IpAddress ?? string.Empty, RequestUtils.GetRequestSender(request));
+                    response.AddRow(item.Name ?? string.Empty, item.Identifier ?? string.Empty, item.Online == 1, item.Local == 1, item.Nodeid, item.IpAddress ?? string.Empty, RequestUtils.GetRequestSender(request));
                     instanceCount++;
                 }
             }
