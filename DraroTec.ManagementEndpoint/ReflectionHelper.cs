@@ -255,7 +255,7 @@ namespace DraroTec.ManagementEndpoint
 				// on the exception.
 				if (type.IsAbstract)
 				{
-					return default(T)!;
+					return default(T);
 				}
 				var obj = Activator.CreateInstance(type);
 				// A cast failure is caught below and also yields default, so callers see null
@@ -264,7 +264,7 @@ namespace DraroTec.ManagementEndpoint
 			}
 			catch(Exception) {;}	
 			// For reference-type T this is null; callers must check before use.
-			return default(T)!;
+			return default(T);
 		}//:InstantiateType
 
 
@@ -295,7 +295,7 @@ namespace DraroTec.ManagementEndpoint
 		{
 			// Returns the first match in list order, or null when none matches; comparison uses
 			// the short Name, so same-named types in different namespaces are ambiguous.
-			var type = types.Find(obj=>{
+			return types.Find(obj=>{
 				// ToLower uses the current culture, which can make case-insensitive matches differ
 				// between locales.
 				var objName = caseInsensitive? obj.Name.ToLower() : obj.Name;
@@ -303,7 +303,6 @@ namespace DraroTec.ManagementEndpoint
 
 				return objName==findName;
 			});
-			return type;
 		}//:FindTypeByName
 
 	}//:class	
