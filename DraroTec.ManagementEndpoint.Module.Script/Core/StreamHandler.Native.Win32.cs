@@ -84,9 +84,7 @@ internal sealed partial class StreamHandlerWin32 : StreamHandler
     internal static string GetWin32RootDirs()
     {
         string appData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        string rootDir = Path.Combine(appData, "DraroTec", "ManagementEndpoint");
-
-        return rootDir;
+        return Path.Combine(appData, "DraroTec", "ManagementEndpoint");
     }
 
     internal static string GetDirectory(SecurityIdentifier sid)
